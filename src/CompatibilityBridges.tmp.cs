@@ -1,1 +1,0 @@
-namespace PlayerColors { static class OdinHorseCompatibilityBridge { internal static void Initialize(){} internal static bool TryIsMounted(Player p, out bool m){m=false;return false;} } static class WindstridesCompatibilityBridge { internal static void Install(){} } }
