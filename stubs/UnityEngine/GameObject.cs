@@ -48,7 +48,10 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => !IsAsset && !destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !destroyed && _activeSelf && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+        /// <summary>In the scene (not under a prefab asset) and active: messages run.</summary>
+        internal bool Running => activeInHierarchy && !_transform.root.gameObject.IsAsset;
+        internal bool InScene => !_transform.root.gameObject.IsAsset;
         public bool isStatic { get; set; }
 
         internal void SetActiveSelfSilently(bool value) => _activeSelf = value;
@@ -56,9 +59,9 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (_activeSelf == value) return;
-            bool was = activeInHierarchy;
+            bool was = Running;
             _activeSelf = value;
-            bool now = activeInHierarchy;
+            bool now = Running;
             if (!was && now) ActivateTree();
             else if (was && !now) DeactivateTree();
         }
@@ -66,7 +69,7 @@ namespace UnityEngine
         /// <summary>Runs Awake (once) and OnEnable on every component that has become active.</summary>
         internal void ActivateTree()
         {
-            if (!activeInHierarchy) return;
+            if (!Running) return;
             foreach (Component c in ComponentList.ToArray()) c.OnBecameActive();
             foreach (Transform child in _transform.Children.ToArray())
                 if (child.gameObject.activeSelf) child.gameObject.ActivateTree();
@@ -82,7 +85,7 @@ namespace UnityEngine
         internal void DestroyGameObject()
         {
             if (destroyed) return;
-            if (activeInHierarchy) DeactivateTree();
+            if (Running) DeactivateTree();
             foreach (Transform child in _transform.Children.ToArray()) child.gameObject.DestroyGameObject();
             foreach (Component c in ComponentList.ToArray())
             {
@@ -118,7 +121,7 @@ namespace UnityEngine
             Component c = (Component)CloneCopier.CreateInstance(type);
             c.Bind(this);
             ComponentList.Add(c);
-            if (activate && activeInHierarchy) c.OnBecameActive();
+            if (activate && Running) c.OnBecameActive();
             return c;
         }
 
@@ -146,8 +149,7 @@ namespace UnityEngine
         }
         private void CollectInChildren(Type type, bool includeInactive, List<Component> result)
         {
-            if (!includeInactive && !IsAsset && !activeInHierarchy) return;
-            if (!includeInactive && IsAsset && !activeSelf) return;
+            if (!includeInactive && !activeInHierarchy) return;
             result.AddRange(ComponentList.Where(c => type.IsInstanceOfType(c) && !c.destroyed));
             foreach (Transform child in _transform.Children) child.gameObject.CollectInChildren(type, includeInactive, result);
         }
@@ -158,14 +160,14 @@ namespace UnityEngine
         {
             var result = new List<T>();
             for (Transform t = _transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy || t.gameObject.IsAsset)
+                if (includeInactive || t.gameObject.activeInHierarchy)
                     result.AddRange(t.gameObject.GetComponents<T>());
             return result.ToArray();
         }
 
         public static GameObject Find(string name)
         {
-            return Live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && !g.IsAsset && g.activeInHierarchy &&
+            return Live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && g.Running &&
                 (g.name == name || g.transform.GetPath().EndsWith("/" + name.TrimStart('/'), StringComparison.Ordinal)));
         }
     }
@@ -186,7 +188,7 @@ namespace UnityEngine
         internal void DestroyComponent()
         {
             if (destroyed) return;
-            if (this is Behaviour b && b.Enabled && gameObject.activeInHierarchy) OnBecameInactive();
+            if (this is Behaviour b && b.Enabled && gameObject.Running) OnBecameInactive();
             if (this is MonoBehaviour mb && mb.Awoken) mb.SendMessageToSelf("OnDestroy");
             _gameObject.RemoveComponent(this);
             MarkDestroyed();
@@ -220,11 +222,11 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (gameObject == null || !gameObject.activeInHierarchy) return;
+                if (gameObject == null || !gameObject.Running) return;
                 if (value) OnBehaviourEnabled(); else OnBehaviourDisabled();
             }
         }
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.Running;
         internal virtual void OnBehaviourEnabled() { }
         internal virtual void OnBehaviourDisabled() { }
     }

@@ -21,7 +21,7 @@ namespace UnityEngine
                 Awoken = true;
                 Engine.Register(this);
                 SendMessageToSelf("Awake");
-                if (destroyed || !gameObject.activeInHierarchy) return;
+                if (destroyed || !gameObject.Running) return;
             }
             if (Enabled) SendMessageToSelf("OnEnable");
         }
@@ -52,7 +52,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!isActiveAndEnabled && !gameObject.activeInHierarchy)
+            if (!gameObject.Running)
             {
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
@@ -217,7 +217,7 @@ namespace UnityEngine
                 if (!b.destroyed && b.Started && b.isActiveAndEnabled) b.SendMessageToSelf("Update");
             foreach (MonoBehaviour b in ordered)
             {
-                if (b.destroyed || !b.gameObject.activeInHierarchy) continue;
+                if (b.destroyed || !b.gameObject.Running) continue;
                 foreach (Coroutine c in b.Coroutines.ToList())
                     if (!c.Finished && !(c.Waiting is WaitForEndOfFrame) && c.Ready()) c.Step(b);
             }
@@ -225,7 +225,7 @@ namespace UnityEngine
                 if (!b.destroyed && b.Started && b.isActiveAndEnabled) b.SendMessageToSelf("LateUpdate");
             foreach (MonoBehaviour b in ordered)
             {
-                if (b.destroyed || !b.gameObject.activeInHierarchy) continue;
+                if (b.destroyed || !b.gameObject.Running) continue;
                 foreach (Coroutine c in b.Coroutines.ToList())
                     if (!c.Finished && c.Waiting is WaitForEndOfFrame) c.Step(b);
             }

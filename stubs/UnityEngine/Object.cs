@@ -104,7 +104,7 @@ namespace UnityEngine
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
             if (go == null) return false;
-            if (go.IsAsset) return false;
+            if (!go.InScene) return false;
             return includeInactive || go.activeInHierarchy;
         }
 
@@ -176,7 +176,7 @@ namespace UnityEngine
 
         internal static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(source.name, source.IsAsset, source.transform is RectTransform);
+            var clone = new GameObject(source.name, false, source.transform is RectTransform);
             clone.SetActiveSelfSilently(source.activeSelf);
             clone.layer = source.layer;
             clone.tag = source.tag;

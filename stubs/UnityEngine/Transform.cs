@@ -61,7 +61,7 @@ namespace UnityEngine
             if (p == _parent) return;
             for (Transform t = p; t != null; t = t._parent)
                 if (t == this) throw new InvalidOperationException("Cannot parent a transform to its own child.");
-            bool wasActive = gameObject.activeInHierarchy;
+            bool wasActive = gameObject.Running;
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
             DetachFromParent();
             if (p != null) AttachTo(p);
@@ -72,7 +72,7 @@ namespace UnityEngine
                 Vector3 ps = _parent != null ? _parent.lossyScale : Vector3.one;
                 _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            bool nowActive = gameObject.activeInHierarchy;
+            bool nowActive = gameObject.Running;
             if (!wasActive && nowActive) gameObject.ActivateTree();
             else if (wasActive && !nowActive) gameObject.DeactivateTree();
         }
