@@ -46,6 +46,7 @@ namespace Example
             TextReader reader = script != null ? new StreamReader(script) : Console.In;
             string line;
             while ((line = reader.ReadLine()) != null) host.Run(line);
+            GameWorld.Quit();
             return 0;
         }
 
@@ -256,11 +257,13 @@ namespace Example
                 var block = new MaterialPropertyBlock();
                 body.GetPropertyBlock(block);
                 Texture tattoo = block.GetTexture("_MainTex");
-                _out.WriteLine("  skin texture " + (tattoo != null ? tattoo.name : "(material's own)"));
+                _out.WriteLine("  skin texture " + (tattoo != null ? tattoo.name : "(material's own)") + (tattoo is RenderTexture rt ? " #" + rt.GetInstanceID() : ""));
             }
             Transform visual = player.transform.Find("Visual");
             if (visual != null)
                 _out.WriteLine("  visual scale " + visual.localScale.ToString("0.###"));
+            foreach (Transform s in new[] { vis.m_leftHand, vis.m_rightHand, vis.m_backShield, vis.m_backMelee }.Where(t => t != null))
+                _out.WriteLine("  socket " + s.name + " under " + s.parent.name + " scale " + s.lossyScale.ToString("0.###"));
             foreach (Transform bone in player.GetComponentsInChildren<Transform>(true))
             {
                 if (bone == player.transform || bone == visual) continue;

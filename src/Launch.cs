@@ -927,10 +927,9 @@ namespace PlayerColors
                 if (instance.m_newCharacterPanel != null)
                     instance.m_newCharacterPanel.SetActive(false);
 
-                // The list is dropped, and the edited profile is selected again by its lowercased
-                // name.
+                // The list is dropped, and the edited profile is selected again by its file name.
                 instance.m_profiles = null;
-                instance.SetSelectedProfile(nameLower);
+                instance.SetSelectedProfile(profile.GetFilename());
             }
         }
 

@@ -1,3 +1,9 @@
+using System;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+
 namespace PlayerColors
 {
     /// <summary>
@@ -5,8 +11,25 @@ namespace PlayerColors
     /// </summary>
     internal static class OdinHorseCompatibilityBridge
     {
+        private static MethodInfo _isRiding;
+
         internal static void Initialize()
         {
+            try
+            {
+                PluginInfo info;
+                Type horse = Chainloader.PluginInfos.TryGetValue(CompatibilityManager.OdinHorseGuid, out info) && info != null && info.Instance != null
+                    ? info.Instance.GetType().Assembly.GetType("OdinHorse.Horse", false) : null;
+                _isRiding = horse != null ? AccessTools.Method(horse, "IsRiding", new Type[] { typeof(Player) }) : null;
+            }
+            catch (Exception)
+            {
+                _isRiding = null;
+            }
+
+            if (_isRiding == null)
+                Launch.LogWarningOnce("Compatibility/OdinHorseCompatibilityBridge.cs:1",
+                    "BralaTor: OdinHorse riding state could not be reached; mounted detection falls back to the attach point's parents.");
         }
 
         /// <summary>
@@ -15,7 +38,16 @@ namespace PlayerColors
         internal static bool TryIsMounted(Player player, out bool mounted)
         {
             mounted = false;
-            return false;
+            if (_isRiding == null || player == null) return false;
+            try
+            {
+                mounted = (bool)_isRiding.Invoke(null, new object[] { player });
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

@@ -105,7 +105,7 @@ public class FejdStartup : MonoBehaviour
         m_profiles.Add(profile);
         m_selectCharacterPanel.SetActive(true);
         m_newCharacterPanel.SetActive(false);
-        SetSelectedProfile(name);
+        SetSelectedProfile(profile.GetFilename());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -134,10 +134,11 @@ public class FejdStartup : MonoBehaviour
 
     public Player GetPreviewPlayer() => m_playerInstance != null ? m_playerInstance.GetComponent<Player>() : null;
 
-    public void SetSelectedProfile(string name)
+    /// <summary>Selects the profile saved under that file name (the first if none is).</summary>
+    public void SetSelectedProfile(string filename)
     {
         if (m_profiles == null) m_profiles = PlayerProfile.GetAllPlayerProfiles();
-        m_profileIndex = Math.Max(0, m_profiles.FindIndex(p => string.Equals(p.GetName(), name, StringComparison.OrdinalIgnoreCase)));
+        m_profileIndex = Math.Max(0, m_profiles.FindIndex(p => p.GetFilename() == filename));
         UpdateCharacterList();
     }
 
@@ -202,8 +203,9 @@ public static class GameMenu
         FejdStartup menu = FejdStartup.instance;
         if (menu == null) return false;
         menu.m_profiles = PlayerProfile.GetAllPlayerProfiles();
-        if (!menu.m_profiles.Exists(p => string.Equals(p.GetName(), profileName, StringComparison.OrdinalIgnoreCase))) return false;
-        menu.SetSelectedProfile(profileName);
+        PlayerProfile profile = menu.m_profiles.Find(p => string.Equals(p.GetName(), profileName, StringComparison.OrdinalIgnoreCase));
+        if (profile == null) return false;
+        menu.SetSelectedProfile(profile.GetFilename());
         return true;
     }
 }

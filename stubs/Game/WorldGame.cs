@@ -156,7 +156,18 @@ public static class GameWorld
         Player player = UnityEngine.Object.Instantiate(prefab).GetComponent<Player>();
         Player.m_localPlayer = player;
         profile.LoadPlayerData(player);
+        Profile = profile;
         return player;
+    }
+
+    /// <summary>The played character's profile; the game saves the local player into it on quitting.</summary>
+    public static PlayerProfile Profile { get; private set; }
+
+    public static void Quit()
+    {
+        if (Profile == null || Player.m_localPlayer == null) return;
+        Profile.SavePlayerData(Player.m_localPlayer);
+        Profile.Save();
     }
 
     /// <summary>Another client's copy of the local player: a second instance of the prefab on the
