@@ -112,10 +112,11 @@ public class PlayerCustomizaton : MonoBehaviour
 
     public void OnHairLeft() => SetHair(Step(m_hairs, GetHairIndex(), -1));
     public void OnHairRight() => SetHair(Step(m_hairs, GetHairIndex(), 1));
+    // The female model (1) has no beards: its beard arrows step nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnBeardLeft() => SetBeard(Step(m_beards, GetBeardIndex(), -1));
+    public void OnBeardLeft() { if (GetPlayer()?.GetPlayerModel() != 1) SetBeard(Step(m_beards, GetBeardIndex(), -1)); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnBeardRight() => SetBeard(Step(m_beards, GetBeardIndex(), 1));
+    public void OnBeardRight() { if (GetPlayer()?.GetPlayerModel() != 1) SetBeard(Step(m_beards, GetBeardIndex(), 1)); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPlayerModel(int index)

@@ -14,7 +14,7 @@ public static class GameWorld
         "Particles/Standard Unlit2", "Particles/Standard Surface", "Lux Lit Particles/Bumped", "Lux Lit Particles/Tess Bumped",
         "Standard", "Unlit/Transparent", "UI/Default",
     };
-    public static readonly string[] ItemNames = { "Amber", "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2", "Beard3" };
+    public static readonly string[] ItemNames = { "Amber", "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2", "Beard3", "BeardFull" };
 
     public static GameObject PlayerPrefab { get; private set; }
     public static List<GameObject> ItemPrefabs { get; private set; }
@@ -44,6 +44,7 @@ public static class GameWorld
         bool style = name.StartsWith("Hair", StringComparison.Ordinal) || name.StartsWith("Beard", StringComparison.Ordinal);
         shared.m_name = "$" + (style ? "customization_" : "item_") + name.ToLowerInvariant();
         shared.m_itemType = style ? ItemDrop.ItemData.ItemType.Customization : ItemDrop.ItemData.ItemType.Material;
+        shared.m_toolTier = name == "BeardFull" ? 1 : 0; // above m_hairToolTier (0)
         if (style && !name.EndsWith("None", StringComparison.Ordinal))
         {
             GameObject attach = Child(go.transform, "attach").gameObject;
