@@ -153,6 +153,8 @@ public static class GameWorld
             UnityEngine.Object.Destroy(menu.gameObject);
         }
         if (Player.m_localPlayer != null) UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        // The world scene replaces the main menu and its preview player.
+        if (FejdStartup.instance != null) UnityEngine.Object.Destroy(FejdStartup.instance.gameObject);
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : PlayerPrefab;
         Player player = UnityEngine.Object.Instantiate(prefab).GetComponent<Player>();
         Player.m_localPlayer = player;
