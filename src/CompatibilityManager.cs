@@ -96,6 +96,17 @@ namespace PlayerColors
         }
 
         /// <summary>
+        /// The named type in a loaded plug-in's own assembly, or null when the plug-in has no
+        /// instance or no such type.
+        /// </summary>
+        internal static Type FindPluginType(string pluginGuid, string typeName)
+        {
+            PluginInfo info;
+            return Chainloader.PluginInfos.TryGetValue(pluginGuid, out info) && info != null && info.Instance != null
+                ? info.Instance.GetType().Assembly.GetType(typeName, false) : null;
+        }
+
+        /// <summary>
         /// Runs only once. The flag is set before detection, so a second call returns even if an
         /// earlier run threw partway, leaving the flags partly set. Until this runs, every property
         /// reports false.

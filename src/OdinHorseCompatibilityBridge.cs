@@ -1,7 +1,5 @@
 using System;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 
 namespace PlayerColors
@@ -17,9 +15,7 @@ namespace PlayerColors
         {
             try
             {
-                PluginInfo info;
-                Type horse = Chainloader.PluginInfos.TryGetValue(CompatibilityManager.OdinHorseGuid, out info) && info != null && info.Instance != null
-                    ? info.Instance.GetType().Assembly.GetType("OdinHorse.Horse", false) : null;
+                Type horse = CompatibilityManager.FindPluginType(CompatibilityManager.OdinHorseGuid, "OdinHorse.Horse");
                 _isRiding = horse != null ? AccessTools.Method(horse, "IsRiding", new Type[] { typeof(Player) }) : null;
             }
             catch (Exception)

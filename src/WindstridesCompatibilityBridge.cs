@@ -1,7 +1,5 @@
 using System;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 
@@ -21,9 +19,7 @@ namespace PlayerColors
         {
             try
             {
-                PluginInfo info;
-                Type driver = Chainloader.PluginInfos.TryGetValue(CompatibilityManager.WindstridesGuid, out info) && info != null && info.Instance != null
-                    ? info.Instance.GetType().Assembly.GetType("Windstrides.BowDrawDriver", false) : null;
+                Type driver = CompatibilityManager.FindPluginType(CompatibilityManager.WindstridesGuid, "Windstrides.BowDrawDriver");
                 MethodInfo applyPose = driver != null ? AccessTools.Method(driver, "ApplyPose") : null;
                 _referenceSpine = driver != null ? AccessTools.Field(driver, "m_referenceSpine") : null;
                 if (applyPose == null || _referenceSpine == null || _referenceSpine.FieldType != typeof(Vector3))

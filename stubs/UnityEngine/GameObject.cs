@@ -16,7 +16,8 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false, components.Any(c => typeof(RectTransform).IsAssignableFrom(c)))
+        public GameObject(string name, params Type[] components) : this(name, false, components) { }
+        private GameObject(string name, bool asset, Type[] components) : this(name, asset, components.Any(c => typeof(RectTransform).IsAssignableFrom(c)))
         {
             foreach (Type type in components)
                 if (!typeof(Transform).IsAssignableFrom(type))
@@ -33,14 +34,7 @@ namespace UnityEngine
 
         /// <summary>Stand-in helper: a prefab asset, outside the scene, as an asset bundle or the
         /// game's own prefab tables hold it.</summary>
-        public static GameObject CreateAsset(string name, params Type[] components)
-        {
-            var go = new GameObject(name, true, components.Any(c => typeof(RectTransform).IsAssignableFrom(c)));
-            foreach (Type type in components)
-                if (!typeof(Transform).IsAssignableFrom(type))
-                    go.AddComponent(type);
-            return go;
-        }
+        public static GameObject CreateAsset(string name, params Type[] components) => new GameObject(name, true, components);
 
         public Transform transform => _transform;
         public GameObject gameObject => this;

@@ -136,7 +136,7 @@ namespace UnityEngine
             if (sourceGo == null)
             {
                 Object copy = (Object)CloneCopier.CreateInstance(original.GetType());
-                CloneCopier.CopyFields(original, copy, new Dictionary<Object, Object>(), true);
+                CloneCopier.CopyFields(original, copy, new Dictionary<Object, Object>());
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -144,7 +144,7 @@ namespace UnityEngine
             GameObject clone = CloneCopier.CloneHierarchy(sourceGo, map);
             foreach (KeyValuePair<Object, Object> pair in map.ToList())
                 if (pair.Key is Component)
-                    CloneCopier.CopyFields(pair.Key, pair.Value, map, false);
+                    CloneCopier.CopyFields(pair.Key, pair.Value, map);
             clone.name = sourceGo.name + "(Clone)";
             Transform src = sourceGo.transform;
             if (parent != null)
@@ -230,7 +230,7 @@ namespace UnityEngine
             return t.IsValueType || t.IsSerializable;
         }
 
-        internal static void CopyFields(object source, object target, Dictionary<Object, Object> map, bool allFields)
+        internal static void CopyFields(object source, object target, Dictionary<Object, Object> map)
         {
             foreach (FieldInfo f in SerializedFields(source.GetType()))
                 f.SetValue(target, CopyValue(f.GetValue(source), map));
@@ -256,7 +256,7 @@ namespace UnityEngine
             }
             if (t.IsValueType && t.Namespace == "UnityEngine") return value;
             object inner = CreateInstance(t);
-            CopyFields(value, inner, map, false);
+            CopyFields(value, inner, map);
             return inner;
         }
     }
