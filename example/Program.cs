@@ -57,6 +57,11 @@ namespace Example
             Directory.CreateDirectory(ConfigDir);
             Directory.CreateDirectory(SavesDir);
             Paths.ConfigPath = ConfigDir;
+            // The installer's part: the plug-in's shipped English words, unless the player has a file.
+            string translations = Path.Combine(ConfigDir, "BralaTor-translation");
+            Directory.CreateDirectory(translations);
+            if (!File.Exists(Path.Combine(translations, "English.json")))
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(PlayerColors.Launch).Assembly.Location), "BralaTor-translation", "English.json"), Path.Combine(translations, "English.json"));
             PlayerProfile.SaveFolder = SavesDir;
             foreach (string mod in Mods)
             {
@@ -156,7 +161,8 @@ namespace Example
                 _out.WriteLine(ConfigSync.ReceiveServerValue(section, key, value) > 0 ? "server value " + section + "/" + key + " = " + value : "no synced setting " + section + "/" + key);
                 return;
             }
-            var entry = Plugin.Config[section, key];
+            BepInEx.Configuration.ConfigEntryBase entry = null;
+            try { entry = Plugin.Config[section, key]; } catch (KeyNotFoundException) { }
             if (entry == null) { _out.WriteLine("no setting " + section + "/" + key); return; }
             entry.SetSerializedValue(value);
             _out.WriteLine(section + "/" + key + " = " + entry.GetSerializedValue());

@@ -18,7 +18,7 @@ namespace Tests
                 "config 1 - General/Enable Custom Races true", "player local", "player remote",
                 "config 1 - General/Enable Tattoos false", "player local", "config 1 - General/Enable Tattoos true", "player local",
                 "server 1 - General/Enable Tattoos false", "player local", "server 1 - General/Lock Configuration false", "player local",
-                "config 4 - Race Fit/Cloth Helmet Uniform Scale 3"));
+                "config 4 - Race Fit/Cloth Helmet Uniform Scale 3", "config 2 - Features/Enable Custom Races false"));
             string[] steps = output.Split("\n> ");
             string[] players = steps.Where(s => s.StartsWith("player ")).ToArray();
 
@@ -31,6 +31,7 @@ namespace Tests
             Assert.Equal(new[] { false, true, false, true }, players.Skip(4).Select(p => p.Contains("skin texture PELVITIX_Tattoo_runes_")));
             Assert.All(players.Skip(4), p => Assert.Contains("data BrivovelTattoo = runes", p));
             Assert.Contains("Cloth Helmet Uniform Scale = 1.5", output);
+            Assert.Contains("no setting 2 - Features/Enable Custom Races", steps.Last());
             string cfg = File.ReadAllText(Path.Combine(host.ConfigDir, "brivovel.beldevio.BralaTor.cfg"));
             Assert.Contains("Enable Tattoos = true", cfg);
             Assert.Contains("Cloth Helmet Uniform Scale = 1.5", cfg);

@@ -30,6 +30,16 @@ namespace Tests
             // French has no file: English words again.
             Assert.Contains("HAIR COLOR_Title \"HAIR COLOUR\"", parts[2]);
             Assert.Contains("SKIN COLOR_Title \"Skin colour\"", parts[2]);
+            Assert.Contains("HAIR COLOUR", File.ReadAllText(Path.Combine(folder, "English.json")));
+
+            // A fresh install: the shipped English words, no warning, no bare keys.
+            using var fresh = new HostRun();
+            string shipped = fresh.Run("show\nclick New\nshow\n");
+            Assert.DoesNotContain("No translation file found", shipped);
+            Assert.DoesNotContain("$tag_", shipped);
+            Assert.Contains("Text \"Edit\"", shipped);
+            Assert.Contains("EYE COLOR_Title \"Eye Color\"", shipped);
+            Assert.Contains("Height_Label \"Height\"", shipped);
         }
     }
 }
