@@ -16,10 +16,10 @@ namespace Tests
         {
             using var host = new HostRun();
             string output = host.Run(string.Join("\n",
-                "click New", "click PELVITIX_Tab_Appearance", "click RACENext", "click BODY TYPENext", "set HEIGHTSlider 0.03",
+                "click New", "click PELVITIX_Tab_Appearance", "click RACENext", "click BODY TYPENext", "set HeightSlider 0.03",
                 "set RedSkin_Slider 0.25", "frames 30", "click PELVITIX_Subtab_COLORS", "show SeneaL_NewCharView",
                 "set CharacterName Ana", "click Done", "play Ana",
-                "barber", "show SeneaL_BarberView", "click PELVITIX_Tab_Appearance", "click RACENext", "set HEIGHTSlider -0.02", "click Cancel", "player local",
+                "barber", "show SeneaL_BarberView", "click PELVITIX_Tab_Appearance", "click RACENext", "set HeightSlider -0.02", "click Cancel", "player local",
                 "barber", "click PELVITIX_Tab_Appearance", "click RACENext", "click Apply", "player local"), "--mod", "seneaL.valheim.ui=1.2.5");
 
             Assert.DoesNotContain("Exception", output);
