@@ -125,6 +125,12 @@ namespace Example
                     Remote = GameWorld.SpawnRemote();
                     _out.WriteLine("remote player spawned");
                     break;
+                case "equip":
+                case "unequip":
+                    if (Player.m_localPlayer == null) { _out.WriteLine("no local player: play a character first"); break; }
+                    Player.m_localPlayer.m_visEquipment.SetHelmetItem(verb == "equip" ? rest : "");
+                    Player.m_localPlayer.m_visEquipment.UpdateEquipmentVisuals();
+                    break;
                 case "ride": _out.WriteLine(ModActions.Ride()); break;
                 case "dismount": _out.WriteLine(ModActions.Dismount()); break;
                 case "draw": _out.WriteLine(ModActions.Draw()); break;
@@ -270,6 +276,8 @@ namespace Example
                 _out.WriteLine("  visual scale " + visual.localScale.ToString("0.###"));
             foreach (Transform s in new[] { vis.m_leftHand, vis.m_rightHand, vis.m_backShield, vis.m_backMelee }.Where(t => t != null))
                 _out.WriteLine("  socket " + s.name + " under " + s.parent.name + " scale " + s.lossyScale.ToString("0.###"));
+            if (vis.m_helmetItemInstance != null)
+                _out.WriteLine("  helmet " + vis.m_helmetItemInstance.name + " under " + vis.m_helmetItemInstance.transform.parent.name + " scale " + vis.m_helmetItemInstance.transform.lossyScale.ToString("0.###"));
             foreach (Transform bone in player.GetComponentsInChildren<Transform>(true))
             {
                 if (bone == player.transform || bone == visual) continue;

@@ -14,7 +14,7 @@ public static class GameWorld
         "Particles/Standard Unlit2", "Particles/Standard Surface", "Lux Lit Particles/Bumped", "Lux Lit Particles/Tess Bumped",
         "Standard", "Unlit/Transparent", "UI/Default",
     };
-    public static readonly string[] ItemNames = { "Amber", "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2", "Beard3", "BeardFull" };
+    public static readonly string[] ItemNames = { "Amber", "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2", "Beard3", "BeardFull", "HelmetLeather", "HelmetPointyHat", "HelmetHood" };
 
     public static GameObject PlayerPrefab { get; private set; }
     public static List<GameObject> ItemPrefabs { get; private set; }
@@ -42,14 +42,18 @@ public static class GameWorld
         GameObject go = GameObject.CreateAsset(name, typeof(ItemDrop));
         ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         bool style = name.StartsWith("Hair", StringComparison.Ordinal) || name.StartsWith("Beard", StringComparison.Ordinal);
+        bool helmet = name.StartsWith("Helmet", StringComparison.Ordinal);
         shared.m_name = "$" + (style ? "customization_" : "item_") + name.ToLowerInvariant();
-        shared.m_itemType = style ? ItemDrop.ItemData.ItemType.Customization : ItemDrop.ItemData.ItemType.Material;
+        shared.m_itemType = style ? ItemDrop.ItemData.ItemType.Customization : helmet ? ItemDrop.ItemData.ItemType.Helmet : ItemDrop.ItemData.ItemType.Material;
         shared.m_toolTier = name == "BeardFull" ? 1 : 0; // above m_hairToolTier (0)
-        if (style && !name.EndsWith("None", StringComparison.Ordinal))
+        if (style && !name.EndsWith("None", StringComparison.Ordinal) || helmet)
         {
             GameObject attach = Child(go.transform, "attach").gameObject;
             attach.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name.ToLowerInvariant() };
-            attach.AddComponent<MeshRenderer>().sharedMaterials = new[] { HairMaterial };
+            attach.AddComponent<MeshRenderer>().sharedMaterials = new[] { helmet ? new Material(Shader.Find("Custom/Creature")) { name = name + "_mat" } : HairMaterial };
+            // Helmets are authored larger than their socket; the hood's cloth hangs from its attach.
+            if (helmet) attach.transform.localScale = new Vector3(1.1f, 1.1f, 1.1f);
+            if (name == "HelmetHood") attach.AddComponent<Cloth>();
         }
         return go;
     }

@@ -240,6 +240,9 @@ namespace UnityEngine
         public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
+    /// <summary>Cloth simulation: a bare component here (nothing is simulated).</summary>
+    public partial class Cloth : Component { }
+
     public partial class Collider : Component
     {
         [field: SerializeField] public bool enabled { get; set; } = true;
