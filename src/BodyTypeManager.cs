@@ -232,7 +232,7 @@ public static class BodyTypeManager
                 return IsAvailable(PelvitixBodyType.Male2) ? PelvitixBodyType.Male2 : PelvitixBodyType.Male;
 
             PelvitixBodyType parsed;
-            if (Enum.TryParse(value, true, out parsed))
+            if (Enum.TryParse(value, true, out parsed) && Enum.IsDefined(typeof(PelvitixBodyType), parsed))
             {
                 parsed = Canonicalize(parsed);
                 if (IsAvailable(parsed))

@@ -152,8 +152,7 @@ namespace PlayerColors
                 Version loaded;
                 if (!TryGetLoadedVersion(mod.Guid, out loaded))
                 {
-                    // This key is the same for every mod in the loop.
-                    Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:1",
+                    Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:1" + mod.Guid,
                         "BralaTor: " + mod.Name + " is installed but its version could not be read. " +
                         string.Format("Minimum compatibility baseline is {0}; continuing without blocking load.", mod.MinimumVersion));
                     continue;
@@ -161,7 +160,7 @@ namespace PlayerColors
 
                 if (loaded.CompareTo(mod.MinimumVersion) < 0)
                 {
-                    Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:2",
+                    Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:2" + mod.Guid,
                         string.Format("{0}: {1} {2} is below the supported compatibility baseline ",
                         "BralaTor", mod.Name, loaded) +
                         string.Format("{0}. PELVITIX will not block loading, but this combination is not covered by the compatibility layer.", mod.MinimumVersion));
@@ -347,11 +346,11 @@ namespace PlayerColors
             HashSet<string> owners = GetPatchOwners(method);
             foreach (string owner in owners)
             {
-                // Owners listed in KnownHarmonyOwners are skipped. The warning key is the same for
-                // every owner and every method audited.
+                // Owners listed in KnownHarmonyOwners are skipped. Each owner and method pair is
+                // warned about once.
                 if (string.IsNullOrEmpty(owner) || KnownHarmonyOwners.Contains(owner))
                     continue;
-                Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:5",
+                Launch.LogWarningOnce("Compatibility/CompatibilityManager.cs:5" + owner + "/" + type.Name + "." + methodName,
                     "BralaTor: unknown Harmony owner '" + owner + "' also patches " + type.Name + "." + methodName + ". This is not automatically a conflict, but this method participates in PELVITIX appearance state and should be checked if visual issues occur.");
             }
         }

@@ -197,6 +197,7 @@ namespace PlayerColors
                                     effectList[i] = gameObjectNew;
                                 }
                             }
+                            effect.m_effectPrefabs = effectList.ToArray();
                         }
                     }
                 }

@@ -576,19 +576,19 @@ namespace PlayerColors
 
         /// <summary>
         /// For the female model only, this steps back to the nearest beard whose tool tier does not
-        /// exceed m_hairToolTier. The prefix returns void, so the original OnBeardLeft still runs
-        /// afterwards.
+        /// exceed m_hairToolTier. It then returns false, so the original OnBeardLeft does not step
+        /// again.
         /// </summary>
         [HarmonyPatch(typeof(PlayerCustomizaton), "OnBeardLeft")]
         public static class PlayerCustomizatonOnBeardLeft
         {
-            public static void Prefix(PlayerCustomizaton __instance)
+            public static bool Prefix(PlayerCustomizaton __instance)
             {
                 if (CompatibilityManager.YieldStructuralAppearance || __instance == null)
-                    return;
+                    return true;
 
                 if (!BodyTypeManager.IsFemaleModelIndex(__instance.GetPlayer().GetPlayerModel()))
-                    return;
+                    return true;
 
                 int index = __instance.GetBeardIndex();
                 // Example: index 5, beards 4 and 3 above the tier, beard 2 within it, gives 2. If
@@ -603,19 +603,20 @@ namespace PlayerColors
                 }
 
                 __instance.SetBeard(index);
+                return false;
             }
         }
 
         [HarmonyPatch(typeof(PlayerCustomizaton), "OnBeardRight")]
         public static class PlayerCustomizatonOnBeardRight
         {
-            public static void Prefix(PlayerCustomizaton __instance)
+            public static bool Prefix(PlayerCustomizaton __instance)
             {
                 if (CompatibilityManager.YieldStructuralAppearance || __instance == null)
-                    return;
+                    return true;
 
                 if (!BodyTypeManager.IsFemaleModelIndex(__instance.GetPlayer().GetPlayerModel()))
-                    return;
+                    return true;
 
                 // Mirror of OnBeardLeft that walks upward, bounded by m_beards.Count.
                 int index = __instance.GetBeardIndex();
@@ -628,6 +629,7 @@ namespace PlayerColors
                     break;
                 }
                 __instance.SetBeard(index);
+                return false;
             }
         }
 

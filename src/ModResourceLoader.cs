@@ -175,10 +175,9 @@ public class ModResourceLoader
         // Single throws unless exactly one resource name ends with the filename. EndsWith lets the
         // namespace prefix of the resource name vary.
         var resourceName = execAssembly.GetManifestResourceNames().Single(str => str.EndsWith(filename));
-        using (var stream = execAssembly.GetManifestResourceStream(resourceName))
-        {
-            return AssetBundle.LoadFromStream(stream);
-        }
+        // The bundle reads from the stream for as long as it is loaded, so the stream stays open.
+        var stream = execAssembly.GetManifestResourceStream(resourceName);
+        return AssetBundle.LoadFromStream(stream);
     }
 
     /// <summary>

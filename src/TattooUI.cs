@@ -100,7 +100,7 @@ namespace PlayerColors
         }
 
         public static void RefreshCharacter(PlayerCustomizaton customization) { RefreshSelected(customization, _characterSelected, false); }
-        public static void RefreshBarber(PlayerCustomizaton customization) { RefreshSelected(customization, _barberSelected, false); }
+        public static void RefreshBarber(PlayerCustomizaton customization) { RefreshSelected(customization, _barberSelected, true); }
 
         /// <summary>
         /// This only toggles visibility and never creates panels. The Ensure methods build them.
