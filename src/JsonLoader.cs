@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using HarmonyLib;
-using LitJson2;
+using LitJson;
 using UnityEngine;
 
 namespace PlayerColors
@@ -83,7 +83,7 @@ namespace PlayerColors
                     files = Directory.GetFiles(legacyPath, "*.json");
             }
 
-            int filesLength = 0;
+            int loadedFileCount = 0;
             foreach (var file in files)
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
@@ -107,11 +107,11 @@ namespace PlayerColors
                 if (Launch.DebugDiagnosticsEnabled)
                     Debug.Log($"BralaTor: Json Files Language: {fileName}");
 
-                filesLength++;
+                loadedFileCount++;
             }
 
             if (Launch.DebugDiagnosticsEnabled)
-                Debug.Log($"BralaTor: Translation JsonFiles Loaded: {filesLength}");
+                Debug.Log($"BralaTor: Translation JsonFiles Loaded: {loadedFileCount}");
         }
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using HarmonyLib;
-using LitJson2;
+using LitJson;
 
 namespace PlayerColors
 {
