@@ -127,14 +127,14 @@ namespace PlayerColors
                 return;
             }
 
-            ItemDrop component = newPrefab.GetComponent<ItemDrop>();
-            if (component == null)
+            ItemDrop itemDrop = newPrefab.GetComponent<ItemDrop>();
+            if (itemDrop == null)
             {
                 Debug.LogError(Launch.projectName + ": " + newPrefab.name + " - ItemDrop not found on prefab");
                 return;
             }
 
-            if (component.m_itemData == null || component.m_itemData.m_shared == null)
+            if (itemDrop.m_itemData == null || itemDrop.m_itemData.m_shared == null)
             {
                 Debug.LogError(Launch.projectName + ": " + newPrefab.name + " - ItemData or SharedData is null");
                 return;
@@ -149,7 +149,7 @@ namespace PlayerColors
             db.m_itemByHash[BrivovelHashCompat.StableHash(newPrefab.name)] = newPrefab;
             // Keyed by the shared-data reference, which is why m_shared was required to be
             // non-null above.
-            db.m_itemByData[component.m_itemData.m_shared] = newPrefab;
+            db.m_itemByData[itemDrop.m_itemData.m_shared] = newPrefab;
         }
     }
 }

@@ -73,7 +73,7 @@ namespace PlayerColors
             Destructible destructable = gameObject.GetComponent<Destructible>();
             if (destructable != null)
             {
-                fixPDestructable(destructable, zNetScene);
+                fixDestructible(destructable, zNetScene);
             }
             MineRock5 minerock5 = gameObject.GetComponent<MineRock5>();
             if (minerock5 != null)
@@ -95,15 +95,15 @@ namespace PlayerColors
             }
         }
 
-        private void fixPDestructable(Destructible minerock5, ZNetScene zNetScene)
+        private void fixDestructible(Destructible destructible, ZNetScene zNetScene)
         {
-            if (minerock5.m_hitEffect != null)
+            if (destructible.m_hitEffect != null)
             {
-                findEffectsAndChange(minerock5.m_hitEffect.m_effectPrefabs, zNetScene);
+                findEffectsAndChange(destructible.m_hitEffect.m_effectPrefabs, zNetScene);
             }
-            if (minerock5.m_destroyedEffect != null)
+            if (destructible.m_destroyedEffect != null)
             {
-                findEffectsAndChange(minerock5.m_destroyedEffect.m_effectPrefabs, zNetScene);
+                findEffectsAndChange(destructible.m_destroyedEffect.m_effectPrefabs, zNetScene);
             }
         }
 
@@ -119,15 +119,15 @@ namespace PlayerColors
             }
         }
 
-        private void fixMineRock(MineRock minerock5, ZNetScene zNetScene)
+        private void fixMineRock(MineRock mineRock, ZNetScene zNetScene)
         {
-            if (minerock5.m_hitEffect != null)
+            if (mineRock.m_hitEffect != null)
             {
-                findEffectsAndChange(minerock5.m_hitEffect.m_effectPrefabs, zNetScene);
+                findEffectsAndChange(mineRock.m_hitEffect.m_effectPrefabs, zNetScene);
             }
-            if (minerock5.m_destroyedEffect != null)
+            if (mineRock.m_destroyedEffect != null)
             {
-                findEffectsAndChange(minerock5.m_destroyedEffect.m_effectPrefabs, zNetScene);
+                findEffectsAndChange(mineRock.m_destroyedEffect.m_effectPrefabs, zNetScene);
             }
         }
 
@@ -177,12 +177,10 @@ namespace PlayerColors
                     FootStep footstep = gameObject.GetComponent<FootStep>();
                     if (footstep != null)
                     {
-                        List<FootStep.StepEffect> effects = footstep.m_effects;
-                        foreach (var effect in effects)
+                        foreach (var effect in footstep.m_effects)
                         {
-                            GameObject[] effectArray = effect.m_effectPrefabs;
                             List<GameObject> effectList = new List<GameObject>();
-                            effectList.AddRange(effectArray);
+                            effectList.AddRange(effect.m_effectPrefabs);
 
                             for (int i = 0; i < effectList.Count; i++)
                             {

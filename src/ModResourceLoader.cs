@@ -60,18 +60,18 @@ public class ModResourceLoader
     }
     private void prepareOtherEffects(string mainPath)
     {
-        string[] tt1 = new string[]{ };
+        string[] statusEffectNames = new string[]{ };
 
-        foreach(string name in tt1)
+        foreach(string name in statusEffectNames)
         {
-            StatusEffect tooltip = assetBundle.LoadAsset<SE_Stats>(mainPath + "Status/"+name+".asset");
-            if (tooltip == null)
+            StatusEffect statusEffect = assetBundle.LoadAsset<SE_Stats>(mainPath + "Status/"+name+".asset");
+            if (statusEffect == null)
             {
                 Launch.LogWarningOnce("Infrastructure/Resources/ModResourceLoader.cs:1", "Satus not found: "+name);
                 continue;
             }
                 
-            statusEffects.Add(tooltip);
+            statusEffects.Add(statusEffect);
         }
         
     }
@@ -92,23 +92,23 @@ public class ModResourceLoader
     }
 
     private void loadBackground(string mainPath) {
-        string[] items = new string[]{
+        string[] backgroundFiles = new string[]{
             "ashlands1.jpg",
             "ashlands2.png",
             "blackforest.png",
             "mistlands.jpg",
             "meadows.png"
         };
-        foreach(string name in items)
+        foreach(string name in backgroundFiles)
         {
-            Sprite tooltip = assetBundle.LoadAsset<Sprite>(mainPath+"screens/"+name);
-            if (tooltip == null)
+            Sprite background = assetBundle.LoadAsset<Sprite>(mainPath+"screens/"+name);
+            if (background == null)
             {
                 Launch.LogWarningOnce("Infrastructure/Resources/ModResourceLoader.cs:3", "Could not find background with name: "+name);
                 continue;
             }
                 
-            backgrounds.Add(tooltip);
+            backgrounds.Add(background);
         }
     }
 
@@ -211,9 +211,8 @@ public class ModResourceLoader
     private void loadItems(string basePath)
     {
         string itemsPath = basePath+"items/";
-         string[] items = ItemList.items;
         // For a name "x" this loads "Assets/Custom/BrivovelCharacterEdit/items/x.prefab".
-        addNewPrefabToCollection(items, itemsPath, itemPrefabs, "item");
+        addNewPrefabToCollection(ItemList.items, itemsPath, itemPrefabs, "item");
     }
 
     private void loadOther(string basePath) {

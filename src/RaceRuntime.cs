@@ -42,7 +42,7 @@ namespace PlayerColors
         /// Index 1 selects the female mesh; any other value, including 0 or out-of-range numbers,
         /// selects the male one.
         /// </summary>
-        public Mesh GetMesh(int modelIndex) { return modelIndex == 1 ? FemaleMesh : MaleMesh; }
-        public Material GetMaterial(int modelIndex) { return modelIndex == 1 ? FemaleMaterial : MaleMaterial; }
+        public Mesh GetMesh(int modelIndex) { return modelIndex == (int)PelvitixBodyType.Female ? FemaleMesh : MaleMesh; }
+        public Material GetMaterial(int modelIndex) { return modelIndex == (int)PelvitixBodyType.Female ? FemaleMaterial : MaleMaterial; }
     }
 }

@@ -22,14 +22,14 @@ public class ReassignBoneWeigthsToNewMesh : MonoBehaviour
 
         smr.rootBone = skeleton.Find(rootBoneName);
 
-        Transform[] renderers = skeleton.GetComponentsInChildren<Transform>();
+        Transform[] skeletonBones = skeleton.GetComponentsInChildren<Transform>();
 
         // These indices depend on both hierarchy orders. GetComponentsInChildren includes the
         // skeleton itself at index 0.
-        newBones[31] = renderers[41];
-        newBones[8] = renderers[12];
-        newBones[9] = renderers[13];
-        newBones[10] = renderers[14];
+        newBones[31] = skeletonBones[41];
+        newBones[8] = skeletonBones[12];
+        newBones[9] = skeletonBones[13];
+        newBones[10] = skeletonBones[14];
 
         smr.bones = newBones;
     }

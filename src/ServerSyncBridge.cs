@@ -25,15 +25,12 @@ namespace PlayerColors
 
         internal static void AddLockingConfigEntry(ConfigEntry<bool> entry)
         {
-            ConfigSync activeSync = GetSync();
-            activeSync.AddLockingConfigEntry(entry);
+            GetSync().AddLockingConfigEntry(entry);
         }
 
         internal static void AddConfigEntry<T>(ConfigEntry<T> entry)
         {
-            ConfigSync activeSync = GetSync();
-            SyncedConfigEntry<T> syncedEntry = activeSync.AddConfigEntry(entry);
-            syncedEntry.SynchronizedConfig = true;
+            GetSync().AddConfigEntry(entry).SynchronizedConfig = true;
         }
 
         /// <summary>

@@ -100,20 +100,20 @@ public class ShaderReplacment {
     {
         // Collects shaders from every loaded bundle into the cache. Bundles that throw IOException
         // while loading are skipped.
-        AssetBundle[] assets = Resources.FindObjectsOfTypeAll<AssetBundle>();
-        foreach (AssetBundle bundle in assets) {
-            IEnumerable<Shader> shaders;
+        AssetBundle[] bundles = Resources.FindObjectsOfTypeAll<AssetBundle>();
+        foreach (AssetBundle bundle in bundles) {
+            IEnumerable<Shader> bundleShaders;
             try {
-                shaders = bundle.isStreamedSceneAssetBundle && bundle
+                bundleShaders = bundle.isStreamedSceneAssetBundle && bundle
                     ? bundle.GetAllAssetNames().Select(bundle.LoadAsset<Shader>).Where(shader => shader != null)
                     : bundle.LoadAllAssets<Shader>();
             } catch (IOException) {
                 continue;
             }
-            if (shaders == null) {
+            if (bundleShaders == null) {
                 continue;
             }
-            foreach (Shader shader in shaders) {
+            foreach (Shader shader in bundleShaders) {
                 if (shader != null)
                     CachedShaders.Add(shader);
             }
@@ -148,20 +148,20 @@ public class ShaderReplacment {
             if (!(shaderName.Contains("Brivovel"))) {
                 continue ;
             }
-            setProperValue(material, shaderName); 
+            setProperShader(material, shaderName); 
         }
     }
 
-    static void setProperValue(Material material, string shaderName) {
+    static void setProperShader(Material material, string shaderName) {
 
         // Brivovel -> Custom
-        string newValue = shaderName.Replace("Brivovel", "Custom");
+        string newShaderName = shaderName.Replace("Brivovel", "Custom");
         // Example: "Brivovel/Standard Unlit" becomes "Custom/Standard Unlit", which checkNaming
         // turns into "Particles/Standard Unlit2".
-        newValue = checkNaming(newValue);
-        Shader shader = GetShaderByName(newValue);
+        newShaderName = checkNaming(newShaderName);
+        Shader shader = GetShaderByName(newShaderName);
         if (shader == null) {
-            Launch.LogWarningOnce("Infrastructure/Resources/ShaderReplacment.cs:1", "Shader not found "+newValue);
+            Launch.LogWarningOnce("Infrastructure/Resources/ShaderReplacment.cs:1", "Shader not found "+newShaderName);
             return;
         }
         material.shader = shader;
