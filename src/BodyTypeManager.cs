@@ -186,12 +186,12 @@ public static class BodyTypeManager
 
     public static bool IsFemaleModelIndex(int modelIndex)
     {
-        return modelIndex == 1 ||
-               modelIndex == 6 ||
-               modelIndex == 7 ||
-               modelIndex == 8 ||
-               modelIndex == 9 ||
-               modelIndex == LastCustomModelIndex;
+        return modelIndex == (int)PelvitixBodyType.Female ||
+               modelIndex == (int)PelvitixBodyType.Female2 ||
+               modelIndex == (int)PelvitixBodyType.Female3 ||
+               modelIndex == (int)PelvitixBodyType.Female4 ||
+               modelIndex == (int)PelvitixBodyType.Female5 ||
+               modelIndex == (int)PelvitixBodyType.Female6;
     }
 
     public static PelvitixBodyType[] GetAvailableTypes()
@@ -370,6 +370,6 @@ public static class BodyTypeManager
         // Every public lookup passes through here, so any corrupt enum value degrades to Male.
         if (value < 0 || value > LastCustomModelIndex)
             return PelvitixBodyType.Male;
-        return (PelvitixBodyType)value;
+        return type;
     }
 }

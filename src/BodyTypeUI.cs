@@ -53,14 +53,14 @@ namespace PlayerColors
             if (customization == null || customization.m_maleToggle == null || customization.m_femaleToggle == null)
                 return;
 
-            var template = customization.m_maleToggle.transform.parent;
-            if (template == null)
+            var toggleRow = customization.m_maleToggle.transform.parent;
+            if (toggleRow == null)
                 return;
 
             // A cached panel that belongs to another customization screen, or whose parent no
             // longer matches the toggle row's parent, is destroyed so the new clone goes into the
             // current layout.
-            if (_characterPanel != null && (_owner != customization || _characterPanel.transform.parent != template.parent))
+            if (_characterPanel != null && (_owner != customization || _characterPanel.transform.parent != toggleRow.parent))
             {
                 UnityEngine.Object.Destroy(_characterPanel);
                 _characterPanel = null;
@@ -76,10 +76,10 @@ namespace PlayerColors
                     return;
                 }
 
-                _characterPanel = UnityEngine.Object.Instantiate(panelTemplate, template.parent);
+                _characterPanel = UnityEngine.Object.Instantiate(panelTemplate, toggleRow.parent);
                 _characterPanel.name = CharacterPanelName;
                 _owner = customization;
-                var sourceRect = template as RectTransform;
+                var sourceRect = toggleRow as RectTransform;
                 var targetRect = _characterPanel.GetComponent<RectTransform>();
                 if (sourceRect != null && targetRect != null)
                 {
@@ -93,7 +93,7 @@ namespace PlayerColors
 
             // The game's male/female toggle row is hidden and the clone takes its anchors and
             // position. This runs on every call, not only when the panel is first built.
-            template.gameObject.SetActive(false);
+            toggleRow.gameObject.SetActive(false);
             _characterPanel.SetActive(true);
             RefreshCharacter(customization);
         }
@@ -104,8 +104,8 @@ namespace PlayerColors
                 return;
 
             var rootInstanceId = customization.m_rootPanel.GetInstanceID();
-            var hasParentedPanel = _barberPanel != null && (_barberRootInstanceId != rootInstanceId || !_barberPanel.transform.IsChildOf(customization.m_rootPanel.transform));
-            if (hasParentedPanel)
+            var panelIsStale = _barberPanel != null && (_barberRootInstanceId != rootInstanceId || !_barberPanel.transform.IsChildOf(customization.m_rootPanel.transform));
+            if (panelIsStale)
             {
                 // The barber root can be recreated while the old panel reference still looks alive.
                 // DestroyImmediate avoids carrying a stale panel parented into the wrong barber root.
@@ -131,7 +131,6 @@ namespace PlayerColors
                 _barberPanel = UnityEngine.Object.Instantiate(panelTemplate, parent);
                 _barberPanel.name = BarberPanelName;
                 _barberRootInstanceId = rootInstanceId;
-                var rect = _barberPanel.GetComponent<RectTransform>();
                 // The barber race panel is the preferred anchor so BODY TYPE sits directly under
                 // it. Without it, the panel stacks under the Hair/Beard template.
                 var racePanel = FindDescendant(customization.m_rootPanel.transform, "BrivovelRacePanelBarber");

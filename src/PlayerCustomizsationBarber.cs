@@ -22,8 +22,8 @@ namespace PlayerColors
         private PlayerCustomizaton _owner;
         private GameObject _builtRoot;
         private Transform[] _required;
-        private bool _races;
-        private bool _tattoos;
+        private bool _builtWithRaces;
+        private bool _builtWithTattoos;
         private float _nextCheck;
         private bool _wasVisible;
 
@@ -56,7 +56,7 @@ namespace PlayerColors
         internal bool NeedsBuild()
         {
             if (_builtRoot != null && _owner != null && _owner.m_rootPanel == _builtRoot &&
-                _races == Launch.CustomRacesEnabled && _tattoos == Launch.TattoosEnabled &&
+                _builtWithRaces == Launch.CustomRacesEnabled && _builtWithTattoos == Launch.TattoosEnabled &&
                 _required != null)
             {
                 for (int i = 0; i < _required.Length; i++)
@@ -78,8 +78,8 @@ namespace PlayerColors
         {
             _required = required;
             _builtRoot = _owner.m_rootPanel;
-            _races = Launch.CustomRacesEnabled;
-            _tattoos = Launch.TattoosEnabled;
+            _builtWithRaces = Launch.CustomRacesEnabled;
+            _builtWithTattoos = Launch.TattoosEnabled;
         }
 
         private void Update()

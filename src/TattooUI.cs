@@ -38,16 +38,16 @@ namespace PlayerColors
             if (_characterPanel == null)
             {
                 var race = FindDescendantByName(customization.gameObject, "BrivovelRacePanel");
-                var hair = FindChoiceTemplate(customization.gameObject);
-                if (hair == null) return;
+                var choiceTemplate = FindChoiceTemplate(customization.gameObject);
+                if (choiceTemplate == null) return;
                 // Clone the native Beard/Hair panel and place TATTOO beneath the race panel.
-                var parent = race != null ? race.transform.parent : hair.transform.parent;
-                _characterPanel = UnityEngine.Object.Instantiate(hair, parent);
+                var parent = race != null ? race.transform.parent : choiceTemplate.transform.parent;
+                _characterPanel = UnityEngine.Object.Instantiate(choiceTemplate, parent);
                 _characterPanel.name = CharacterPanelName;
                 // Transform.Find with a plain name only looks at direct children. Only those
                 // nested choice rows are switched off, so the clone shows just its own row.
                 StripNestedChoicePanels(_characterPanel);
-                PositionBelow(_characterPanel, race != null ? race.GetComponent<RectTransform>() : hair.GetComponent<RectTransform>(), 10f);
+                PositionBelow(_characterPanel, race != null ? race.GetComponent<RectTransform>() : choiceTemplate.GetComponent<RectTransform>(), 10f);
                 BuildPanel(_characterPanel, customization, false, out _characterSelected);
             }
             _characterPanel.SetActive(true);
@@ -63,8 +63,8 @@ namespace PlayerColors
             }
             if (customization == null || customization.m_rootPanel == null) return;
             var rootInstanceId = customization.m_rootPanel.GetInstanceID();
-            var hasParentedPanel = _barberPanel != null && (_barberRootInstanceId != rootInstanceId || !_barberPanel.transform.IsChildOf(customization.m_rootPanel.transform));
-            if (hasParentedPanel)
+            var panelIsStale = _barberPanel != null && (_barberRootInstanceId != rootInstanceId || !_barberPanel.transform.IsChildOf(customization.m_rootPanel.transform));
+            if (panelIsStale)
             {
                 UnityEngine.Object.Destroy(_barberPanel);
                 _barberPanel = null;
@@ -76,21 +76,21 @@ namespace PlayerColors
                 // body type only if EnsureBarberChoice ran before this.
                 var bodyType = FindDescendantByName(customization.m_rootPanel, "BrivovelBodyTypePanelBarber");
                 var race = FindDescendantByName(customization.m_rootPanel, "BrivovelRacePanelBarber");
-                var hair = FindChoiceTemplate(customization.m_rootPanel);
-                if (hair == null) hair = FindChoiceTemplate(customization.gameObject);
+                var choiceTemplate = FindChoiceTemplate(customization.m_rootPanel);
+                if (choiceTemplate == null) choiceTemplate = FindChoiceTemplate(customization.gameObject);
                 // The last fallback takes the template from the start screen's new-character panel
                 // when neither the barber root nor the customization has one.
-                if (hair == null && FejdStartup.instance != null) hair = FindChoiceTemplate(FejdStartup.instance.m_newCharacterPanel);
-                if (hair == null) return;
+                if (choiceTemplate == null && FejdStartup.instance != null) choiceTemplate = FindChoiceTemplate(FejdStartup.instance.m_newCharacterPanel);
+                if (choiceTemplate == null) return;
                 // The parent follows the same order as the anchor, so the reference and the clone
                 // share a parent.
                 var parent = bodyType != null ? bodyType.transform.parent : race != null ? race.transform.parent : Launch.uiHairPanel != null ? Launch.uiHairPanel.transform : customization.m_rootPanel.transform;
                 if (parent == null) return;
-                _barberPanel = UnityEngine.Object.Instantiate(hair, parent);
+                _barberPanel = UnityEngine.Object.Instantiate(choiceTemplate, parent);
                 _barberPanel.name = BarberPanelName;
                 _barberRootInstanceId = rootInstanceId;
                 StripNestedChoicePanels(_barberPanel);
-                var anchor = bodyType != null ? bodyType.GetComponent<RectTransform>() : race != null ? race.GetComponent<RectTransform>() : hair.GetComponent<RectTransform>();
+                var anchor = bodyType != null ? bodyType.GetComponent<RectTransform>() : race != null ? race.GetComponent<RectTransform>() : choiceTemplate.GetComponent<RectTransform>();
                 PositionBelow(_barberPanel, anchor, 10f);
                 BuildPanel(_barberPanel, customization, true, out _barberSelected);
             }
@@ -136,10 +136,8 @@ namespace PlayerColors
             if (left == null && buttons.Length > 0) left = buttons[0];
             if (right == null && buttons.Length > 1) right = buttons[1];
             if (right == left) right = buttons.Length > 1 ? buttons[1] : null;
-            var leftObject = left != null ? left.gameObject : null;
-            var rightObject = right != null ? right.gameObject : null;
-            if (leftObject != null) left = RebuildButton(leftObject);
-            if (rightObject != null) right = RebuildButton(rightObject);
+            if (left != null) left = RebuildButton(left.gameObject);
+            if (right != null) right = RebuildButton(right.gameObject);
             var texts = panel.GetComponentsInChildren<TMP_Text>(true);
             TMP_Text header = null;
             for (var i = 0; i < texts.Length; i++)
