@@ -149,10 +149,10 @@ namespace PlayerColors
         /// ZDO keys are hashes of the same names used as custom-data keys. Eye color is published
         /// as one "x|y|z" string instead of three keys.
         /// </summary>
-        private static readonly int HeightZdoKey = BrivovelHashCompat.StableHash("BrivovelHeight");
-        private static readonly int EyeZdoKey = BrivovelHashCompat.StableHash("BrivovelEyeColor");
+        private static readonly int HeightZdoKey = BrivovelHashCompat.StableHash(HeightCustomDataKey);
+        private static readonly int EyeZdoKey = BrivovelHashCompat.StableHash(EyeNetworkKey);
         private static readonly int AppearanceRevisionZdoKey =
-            BrivovelHashCompat.StableHash("BrivovelAppearanceRevision");
+            BrivovelHashCompat.StableHash(AppearanceRevisionNetworkKey);
         /// <summary>
         /// These are the VisEquipment fields captured for isolation; TryGetVisEquipmentSocket must
         /// resolve every name listed here.
@@ -350,7 +350,7 @@ namespace PlayerColors
                 // A missing or unparsable revision leaves this true, so every poll re-reads and
                 // compares all values. _lastRemoteAppearanceRevision starts at int.MinValue, so
                 // the first parsed revision always counts as new.
-                bool forcedNetworkRefresh = true;
+                bool revisionChanged = true;
                 string networkRevision = GetZdoString(AppearanceRevisionZdoKey);
 
                 if (!string.IsNullOrEmpty(networkRevision))
@@ -359,12 +359,12 @@ namespace PlayerColors
 
                     if (int.TryParse(networkRevision, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedRevision))
                     {
-                        forcedNetworkRefresh = parsedRevision != _lastRemoteAppearanceRevision;
+                        revisionChanged = parsedRevision != _lastRemoteAppearanceRevision;
                         _lastRemoteAppearanceRevision = parsedRevision;
                     }
                 }
 
-                if (!forcedNetworkRefresh) return;
+                if (!revisionChanged) return;
 
                 PelvitixBodyType networkedBodyType = GetBodyTypeFromPlayerData();
                 string networkedRaceId = GetRaceFromPlayerData();
@@ -1451,10 +1451,9 @@ namespace PlayerColors
         {
             if (!IsLocalAuthority()) return;
 
-            string storedBodyType = BodyTypeManager.GetId(bodyType);
             if (_player != null && _player.m_customData != null)
             {
-                _player.m_customData["BrivovelBodyType"] = storedBodyType;
+                _player.m_customData["BrivovelBodyType"] = BodyTypeManager.GetId(bodyType);
             }
             MarkAppearanceNetworkDirty();
         }
@@ -1475,11 +1474,9 @@ namespace PlayerColors
         {
             if (!IsLocalAuthority()) return;
 
-            string storedHeight = height.ToString(CultureInfo.InvariantCulture);
-
             if (_player != null && _player.m_customData != null)
             {
-                _player.m_customData[HeightCustomDataKey] = storedHeight;
+                _player.m_customData[HeightCustomDataKey] = height.ToString(CultureInfo.InvariantCulture);
             }
             MarkAppearanceNetworkDirty();
         }
@@ -1650,17 +1647,17 @@ namespace PlayerColors
 
             // Textures are looked up in the order _MainTex, _BaseMap, then mainTexture. No texture
             // means no tattoo pass.
-            Texture base0 = null;
-            if (material.HasProperty(MainTexId)) base0 = material.GetTexture(MainTexId);
-            if (base0 == null && material.HasProperty(BaseMapId)) base0 = material.GetTexture(BaseMapId);
-            if (base0 == null) base0 = material.mainTexture;
-            if (base0 == null) return;
+            Texture baseTexture = null;
+            if (material.HasProperty(MainTexId)) baseTexture = material.GetTexture(MainTexId);
+            if (baseTexture == null && material.HasProperty(BaseMapId)) baseTexture = material.GetTexture(BaseMapId);
+            if (baseTexture == null) baseTexture = material.mainTexture;
+            if (baseTexture == null) return;
 
             string normalized = Launch.TattoosEnabled
                 ? TattooManager.NormalizeId(tattooId)
                 : "None";
 
-            int baseInstanceId = base0.GetInstanceID();
+            int baseInstanceId = baseTexture.GetInstanceID();
             bool cacheMiss = _tattooAppliedTexture == null ||
                              _tattooBaseTextureInstanceId != baseInstanceId ||
                              !string.Equals(_tattooAppliedId, normalized, StringComparison.OrdinalIgnoreCase);
@@ -1670,7 +1667,7 @@ namespace PlayerColors
                 // The old composite is released before a new one is acquired; release goes by the
                 // key the manager returned.
                 ReleaseTattooComposite();
-                _tattooAppliedTexture = TattooManager.AcquireComposite(base0, normalized, out string compositeKey);
+                _tattooAppliedTexture = TattooManager.AcquireComposite(baseTexture, normalized, out string compositeKey);
                 _tattooCompositeKey = compositeKey;
                 _tattooBaseTextureInstanceId = baseInstanceId;
                 _tattooAppliedId = normalized;
@@ -1678,7 +1675,7 @@ namespace PlayerColors
 
             // Without a composite, the base texture is written back, which clears any previous
             // tattoo.
-            Texture appliedTexture = _tattooAppliedTexture != null ? _tattooAppliedTexture : base0;
+            Texture appliedTexture = _tattooAppliedTexture != null ? _tattooAppliedTexture : baseTexture;
 
             renderer.GetPropertyBlock(_tattooBlock);
             if (material.HasProperty(MainTexId)) _tattooBlock.SetTexture(MainTexId, appliedTexture);
@@ -2009,7 +2006,7 @@ namespace PlayerColors
 
             _externalMorphLastRejectedKey = null;
 
-            List<string> retainedPaths = null;
+            List<string> stalePaths = null;
             // Bones scaled earlier that the race no longer lists, or whose path now resolves to a
             // different transform, are restored and forgotten before the new pass.
             foreach (KeyValuePair<string, ExternalMorphBoneState> pair in _externalMorphBones)
@@ -2022,13 +2019,13 @@ namespace PlayerColors
                 if (stillPresent) continue;
 
                 RestoreExternalMorphBoneIfStillOwned(pair.Value);
-                if (retainedPaths == null) retainedPaths = new List<string>();
-                retainedPaths.Add(pair.Key);
+                if (stalePaths == null) stalePaths = new List<string>();
+                stalePaths.Add(pair.Key);
             }
 
-            if (retainedPaths != null)
+            if (stalePaths != null)
             {
-                for (int i = 0; i < retainedPaths.Count; i++) _externalMorphBones.Remove(retainedPaths[i]);
+                for (int i = 0; i < stalePaths.Count; i++) _externalMorphBones.Remove(stalePaths[i]);
             }
 
             foreach (KeyValuePair<string, Vector3> authoredBone in race.BoneScaleMultipliers)
@@ -2077,14 +2074,14 @@ namespace PlayerColors
                 state.AppliedScale = targetScale;
             }
 
-            bool roleChanged = !string.Equals(
+            bool raceChanged = !string.Equals(
                 _externalMorphRaceId,
                 race.Id,
                 StringComparison.OrdinalIgnoreCase);
             _externalMorphRaceId = race.Id;
 
             if (Launch.DebugDiagnosticsEnabled &&
-                (roleChanged || skeletonRootChanged))
+                (raceChanged || skeletonRootChanged))
             {
                 if (Launch.DebugDiagnosticsEnabled) Debug.Log(
                     $"BralaTor: external-race morphology overlay '{race.Id}' applied to " +
@@ -3033,17 +3030,17 @@ namespace PlayerColors
             // Example: a socket world scale of (1.2, 0.9, 1.0) gives the cube root of 1.08, about
             // 1.026. That value, times the user factor and clamped to 0.05..10, becomes the
             // wrapper's world scale.
-            float onceMagnitude = Mathf.Pow(absX * absY * absZ, 1f / 3f);
-            float uniform = Mathf.Clamp(onceMagnitude * _clothHelmetUniformScale,
+            float geometricMean = Mathf.Pow(absX * absY * absZ, 1f / 3f);
+            float uniform = Mathf.Clamp(geometricMean * _clothHelmetUniformScale,
                                         0.05f,
                                         10f);
 
-            Vector3 visualScale = SanitizeSocketScale(_attachmentIsolationRoot.lossyScale);
+            Vector3 isolationRootScale = SanitizeSocketScale(_attachmentIsolationRoot.lossyScale);
             // Dividing by the isolation root's world scale turns the desired world scale into the
             // wrapper's local scale.
             Vector3 desiredWrapperScale = DivideScale(
                 new Vector3(uniform, uniform, uniform),
-                visualScale);
+                isolationRootScale);
 
             AppearanceWriteGuard.SetLocalScale(wrapper, desiredWrapperScale);
 
@@ -3237,7 +3234,7 @@ namespace PlayerColors
         {
             if (_visEquipment.m_models == null || race == null) return;
 
-            int standardSlots = Math.Min(2, _visEquipment.m_models.Length);
+            int standardSlots = Math.Min(BodyTypeManager.FirstCustomModelIndex, _visEquipment.m_models.Length);
             for (int slot = 0; slot < standardSlots; slot++)
             {
                 Mesh customMesh = race.GetMesh(slot);
@@ -3246,7 +3243,7 @@ namespace PlayerColors
                 if (customMaterial != null) _visEquipment.m_models[slot].m_baseMaterial = customMaterial;
             }
 
-            Material secondaryBase = race.GetMaterial(2);
+            Material secondaryBase = race.GetMaterial(BodyTypeManager.FirstCustomModelIndex);
             BodyTypeManager.EnsureAdditionalModels(_visEquipment, secondaryBase);
         }
 
@@ -3321,7 +3318,7 @@ namespace PlayerColors
             // An axis counts as ours only while it still equals our last write within
             // BoneScaleEpsilon. Before the first call no axis is ours, so the whole current scale
             // becomes the base.
-            bool ownerUnchanged = _externalHeightOverlayInitialized &&
+            bool ownerUnchangedX = _externalHeightOverlayInitialized &&
                                   Mathf.Abs(owner.x - _externalHeightOverlayAppliedScale.x) <= BoneScaleEpsilon;
             bool ownerUnchangedY = _externalHeightOverlayInitialized &&
                                   Mathf.Abs(owner.y - _externalHeightOverlayAppliedScale.y) <= BoneScaleEpsilon;
@@ -3334,13 +3331,13 @@ namespace PlayerColors
 
             // The force flag bypasses only this early exit; the base is still derived per axis
             // below.
-            if (!force && ownerUnchanged && ownerUnchangedY && ownerUnchangedZ && overlayUnchanged) return;
+            if (!force && ownerUnchangedX && ownerUnchangedY && ownerUnchangedZ && overlayUnchanged) return;
 
             // Example on Y: our last write was 1.1 from race 1 and height factor 1.1, so the base
             // is 1.0 and a new height factor of 1.2 gives 1.2. If another owner had set Y to 0.95
             // instead, 0.95 is kept as the base and the result is 1.14.
             Vector3 ownerScaleBase = owner;
-            if (ownerUnchanged) ownerScaleBase.x = owner.x / currentRaceOverlayScale.x;
+            if (ownerUnchangedX) ownerScaleBase.x = owner.x / currentRaceOverlayScale.x;
             if (ownerUnchangedY) ownerScaleBase.y = owner.y / currentRaceOverlayScale.y;
             if (ownerUnchangedZ) ownerScaleBase.z = owner.z / currentRaceOverlayScale.z;
             Vector3 targetScale = MultiplyScale(ownerScaleBase, targetRaceOverlayScale);
@@ -3388,13 +3385,13 @@ namespace PlayerColors
             // A body type with model index 2 or higher falls back to 1 if female and to 0
             // otherwise when its slot cannot be used.
             int modelIndex = BodyTypeManager.ToModelIndex(bodyType);
-            int fallbackModel = BodyTypeManager.IsFemale(bodyType) ? 1 : 0;
+            int fallbackModel = BodyTypeManager.IsFemale(bodyType) ? (int)PelvitixBodyType.Female : (int)PelvitixBodyType.Male;
 
             if (!yieldStructuralAppearance)
             {
                 BodyTypeManager.EnsureAdditionalModels(_visEquipment, null);
             }
-            else if (modelIndex >= 2)
+            else if (modelIndex >= BodyTypeManager.FirstCustomModelIndex)
             {
                 // Use an additional body slot only if it can be prepared;
                 // otherwise fall back to the vanilla slot.
@@ -3438,7 +3435,7 @@ namespace PlayerColors
             {
                 // Only a rejected additional slot in yield mode falls back to the vanilla model;
                 // any other failure is rethrown.
-                if (yieldStructuralAppearance && modelIndex >= 2)
+                if (yieldStructuralAppearance && modelIndex >= BodyTypeManager.FirstCustomModelIndex)
                 {
                     if (Launch.DebugDiagnosticsEnabled)
                     {
