@@ -46,8 +46,7 @@ namespace PlayerColors
                 return;
             }
 
-            string[] assetNames = bundle.GetAllAssetNames();
-            string[] racePaths = assetNames
+            string[] racePaths = bundle.GetAllAssetNames()
                 .Where(path => path.StartsWith("assets/custom/brivovelcharacteredit/race/", StringComparison.OrdinalIgnoreCase))
                 .Where(path => path.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase))
                 .Where(path => !string.Equals(Path.GetFileNameWithoutExtension(path), "SlimBody", StringComparison.OrdinalIgnoreCase)) // SlimBody.prefab is not loaded as a race.
@@ -193,13 +192,13 @@ namespace PlayerColors
             }
 
             // Visual scale is transferred to VisualBaseScale instead of bone/root scale.
-            float authoredVisualScale = ResolveRuntimeVisualScale(id, visualRoot.localScale);
+            float visualScale = ResolveRuntimeVisualScale(id, visualRoot.localScale);
             RaceDefinition race = new RaceDefinition
             {
                 Id = id,
                 DisplayName = id,
                 SourcePrefab = source,
-                VisualBaseScale = new Vector3(authoredVisualScale, authoredVisualScale, authoredVisualScale)
+                VisualBaseScale = new Vector3(visualScale, visualScale, visualScale)
             };
 
             // Capture authored bone scales from the race donor prefab.
@@ -413,7 +412,8 @@ namespace PlayerColors
                 return;
             }
 
-            RaceExtraDefinition extra = new RaceExtraDefinition
+            // A later extra for the same slot replaces the earlier one.
+            race.Extras[slot] = new RaceExtraDefinition
             {
                 Slot = slot,
                 Source = source.gameObject,
@@ -425,8 +425,6 @@ namespace PlayerColors
                 LocalScale = source.localScale,
                 SyncSkinColor = syncSkinColor
             };
-            // A later extra for the same slot replaces the earlier one.
-            race.Extras[slot] = extra;
         }
 
         private static void FindRaceModels(AssetBundle bundle, GameObject source, string raceId, out Mesh maleMesh, out Material maleMaterial, out Mesh femaleMesh, out Material femaleMaterial)

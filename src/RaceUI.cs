@@ -274,8 +274,7 @@ namespace PlayerColors
             for (int i = 0; i < raceIds.Count && i < toggleObjects.Count; i++)
             {
                 var raceId = raceIds[i];
-                var toggleObject = toggleObjects[i];
-                var newToggle = RebuildAsRaceToggle(toggleObject);
+                var newToggle = RebuildAsRaceToggle(toggleObjects[i]);
                 if (newToggle == null) continue;
 
                 // Set without notify so building the panel never changes the character's race.
@@ -295,7 +294,6 @@ namespace PlayerColors
 
                 SetToggleLabel(newToggle.transform, raceId);
 
-                var captured = raceId;
                 newToggle.onValueChanged.AddListener(isOn =>
                 {
                     // Only the toggle being switched on acts, so a selection change sets the race
@@ -304,7 +302,7 @@ namespace PlayerColors
                     var p = ResolvePlayer(customization);
                     if (p == null) return;
                     var c = p.GetComponent<BrivovelPlayerCustomization>();
-                    if (c != null) c.SetRace(captured);
+                    if (c != null) c.SetRace(raceId);
                 });
                 targetList.Add(newToggle);
             }

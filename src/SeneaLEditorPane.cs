@@ -352,10 +352,10 @@ namespace PlayerColors
             // measured.
             var top = 115f;
             if (_nativeTabRow != null) {
-                var worldBottom = _nativeTabRow.TransformPoint(new Vector3(0, _nativeTabRow.rect.yMax, 0));
+                var worldTop = _nativeTabRow.TransformPoint(new Vector3(0, _nativeTabRow.rect.yMax, 0));
                 // The distance from the card's top edge down to the top edge of the game's tab
                 // row, in card space.
-                var measured = _card.rect.yMax - _card.InverseTransformPoint(worldBottom).y;
+                var measured = _card.rect.yMax - _card.InverseTransformPoint(worldTop).y;
                 // The measurement is used only if it falls inside the card and is over 50. The nav
                 // then sits NavHeight plus 10 above that point, so a measured 200 gives 148.
                 if (measured > 50 && measured < _card.rect.height) top = measured - NavHeight - 10;
@@ -516,8 +516,7 @@ namespace PlayerColors
 
         private static string LocalLabel(string key, string fallback)
         {
-            var localization = Localization.instance;
-            var value = localization?.Localize(key);
+            var value = Localization.instance?.Localize(key);
             // An empty result, or one equal to the key, is treated as untranslated and replaced by
             // the fallback.
             return string.IsNullOrEmpty(value) || string.Equals(value, key, StringComparison.Ordinal) ? fallback : value;
@@ -544,7 +543,7 @@ namespace PlayerColors
             for (var i = 0; i < 3; i++) {
                 // channel is copied per iteration so each closure keeps its own index. Any single
                 // channel change re-reads all three sliders.
-                var channel = i; var slider = AddSlider(labels[i], ref y, 0f, 1f, new Action<float>(value => { if (!_populating) change(channel); }));
+                var channel = i; var slider = AddSlider(labels[i], ref y, 0f, 1f, value => { if (!_populating) change(channel); });
                 output.Add(slider);
             }
             y += 14;
