@@ -60,7 +60,7 @@ namespace PlayerColors
         /// </summary>
         public static bool CustomRacesEnabled => Settings == null || Settings.EnableCustomRaces.Value;
         public static bool TattoosEnabled => Settings == null || Settings.EnableTattoos.Value;
-        public static bool hasSpawned = false;
+        public static bool materialFixApplied = false;
         public static bool editedBarber = false;
         public static float myR = 99;
         public static float myG = 99;
@@ -132,7 +132,7 @@ namespace PlayerColors
 
         public static Transform title;
         public static GameObject eyesObject;
-        public static TMP_Text editButton;
+        public static TMP_Text editButtonText;
         public static TMP_Text editTitle;
         private const string EyesPrefabName = "eyes_bal";
         private static int _barberPopulationDepth;
@@ -181,7 +181,7 @@ namespace PlayerColors
         /// IsObjectDBValid skips copies that have not been filled yet.
         /// </summary>
         [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
-        public static class Object_CopyOtherDB_Path
+        public static class ObjectDB_CopyOtherDB_Patch
         {
             public static void Postfix()
             {
@@ -199,7 +199,7 @@ namespace PlayerColors
         /// only.
         /// </summary>
         [HarmonyPatch(typeof(ObjectDB), "Awake")]
-        public static class ObjectDB_Awake_Path
+        public static class ObjectDB_Awake_Patch
         {
             public static void Postfix()
             {
@@ -218,7 +218,7 @@ namespace PlayerColors
         /// m_prefabs when Awake processes them.
         /// </summary>
         [HarmonyPatch(typeof(ZNetScene), "Awake")]
-        public static class ZNetScene_Awake_Path
+        public static class ZNetScene_Awake_Patch
         {
             public static bool hasSpawned;
 
@@ -245,19 +245,19 @@ namespace PlayerColors
                         player.AddComponent<BrivovelPlayerCustomization>();
                 }
 
-                // Launch.hasSpawned makes the material pass run once per process. A dedicated
+                // Launch.materialFixApplied makes the material pass run once per process. A dedicated
                 // server skips the pass but still sets the flag, so it is not retried.
-                if (Launch.hasSpawned)
+                if (Launch.materialFixApplied)
                     return;
 
                 if (new ZNet().IsDedicated())
                 {
-                    Launch.hasSpawned = true;
+                    Launch.materialFixApplied = true;
                     return;
                 }
 
                 ShaderReplacment.runMaterialFix();
-                Launch.hasSpawned = true;
+                Launch.materialFixApplied = true;
             }
         }
 
@@ -677,18 +677,18 @@ namespace PlayerColors
                 if (bottomWindow.Find("Edit") != null)
                     return;
 
-                Transform publicNewButton = bottomWindow.Find("New");
-                if (publicNewButton == null || publicNewButton.GetComponent<RectTransform>() == null || publicNewButton.GetComponent<Button>() == null || publicNewButton.Find("Text") == null || publicNewButton.Find("Text").GetComponent<TMP_Text>() == null)
+                Transform newButton = bottomWindow.Find("New");
+                if (newButton == null || newButton.GetComponent<RectTransform>() == null || newButton.GetComponent<Button>() == null || newButton.Find("Text") == null || newButton.Find("Text").GetComponent<TMP_Text>() == null)
                     return;
 
-                Transform editEntry = UnityEngine.Object.Instantiate(publicNewButton);
+                Transform editEntry = UnityEngine.Object.Instantiate(newButton);
                 editEntry.name = "Edit";
                 editEntry.SetParent(bottomWindow);
                 // Fixed offset inside BottomWindow, not derived from the New button's position.
                 editEntry.GetComponent<RectTransform>().anchoredPosition = new Vector3(-100, 50, 0);
 
-                Launch.editButton = editEntry.transform.Find("Text").GetComponent<TMP_Text>();
-                Launch.editButton.text = Localization.instance.Localize("$tag_edit_character_button");
+                Launch.editButtonText = editEntry.transform.Find("Text").GetComponent<TMP_Text>();
+                Launch.editButtonText.text = Localization.instance.Localize("$tag_edit_character_button");
 
                 // RemoveAllListeners clears only runtime listeners. Replacing onClick with a fresh
                 // event also drops the persistent listeners copied from the New button, so the
@@ -781,17 +781,17 @@ namespace PlayerColors
                     brivovel.RefreshRaceExtraSkinColor(true);
                     brivovel.RefreshTattoo(true);
 
-                    var c = __instance.m_newCharacterPanel != null
+                    var customization = __instance.m_newCharacterPanel != null
                         ? __instance.m_newCharacterPanel.GetComponent<PlayerCustomizaton>()
                         : null;
                     // Exact RGB is seeded from the preview player, so the sliders start from the
                     // saved colors and not from an earlier profile's values.
-                    if (c != null && previewPlayer.m_visEquipment != null)
+                    if (customization != null && previewPlayer.m_visEquipment != null)
                     {
-                        SetExactSkinRgbState(c, previewPlayer, previewPlayer.m_visEquipment.m_skinColor);
-                        SetExactHairRgbState(c, previewPlayer, previewPlayer.GetHairColor());
-                        if (c.gameObject.activeInHierarchy)
-                            SyncRgbSlidersFromPlayer(c, previewPlayer);
+                        SetExactSkinRgbState(customization, previewPlayer, previewPlayer.m_visEquipment.m_skinColor);
+                        SetExactHairRgbState(customization, previewPlayer, previewPlayer.GetHairColor());
+                        if (customization.gameObject.activeInHierarchy)
+                            SyncRgbSlidersFromPlayer(customization, previewPlayer);
                     }
                 }
             }
@@ -853,7 +853,6 @@ namespace PlayerColors
                     return;
 
                 string name = instance.m_csNewCharacterName.text;
-                String nameLower = name.ToLower();
                 int index = instance.m_profileIndex;
                 List<PlayerProfile> profiles = instance.m_profiles;
 
@@ -979,7 +978,7 @@ namespace PlayerColors
                 if (__instance == null || Launch.ResolveCreatorStartup(__instance) == null)
                     return;
 
-                Launch.CaptureSkinBeforeVanillaUi(__instance);
+                Launch.CaptureColorsBeforeVanillaUi(__instance);
             }
 
             public static void Postfix(PlayerCustomizaton __instance)
@@ -1036,7 +1035,7 @@ namespace PlayerColors
 
                 // Colors are restored before the sliders sync, so the sliders show the restored
                 // values and not whatever OnEnable wrote.
-                Launch.RestoreCapturedSkinAfterVanillaUi(__instance);
+                Launch.RestoreCapturedColorsAfterVanillaUi(__instance);
                 Launch.SyncRgbSlidersFromPlayer(__instance, playerComponent);
             }
         }
@@ -1263,8 +1262,8 @@ namespace PlayerColors
                     __state.Skin = visEquipment != null ? visEquipment.m_skinColor : Vector3.one;
                     __state.HasPlayer = true;
 
-                    BrivovelPlayerCustomization appearancePlayer = Player.m_localPlayer.GetComponent<BrivovelPlayerCustomization>();
-                    if (openRuntime == null || appearancePlayer == null || !appearancePlayer.AppearanceStateReady)
+                    BrivovelPlayerCustomization appearance = Player.m_localPlayer.GetComponent<BrivovelPlayerCustomization>();
+                    if (openRuntime == null || appearance == null || !appearance.AppearanceStateReady)
                     {
                         __state.Skip = true;
                         return false;
@@ -1275,7 +1274,7 @@ namespace PlayerColors
                     // colors.
                     if (openRuntime.Session == null || openRuntime.Session.Player != Player.m_localPlayer)
                     {
-                        openRuntime.Session = new BarberEditSession(Player.m_localPlayer, appearancePlayer);
+                        openRuntime.Session = new BarberEditSession(Player.m_localPlayer, appearance);
                         SetExactHairRgbState(barber, Player.m_localPlayer, __state.Hair);
                         SetExactSkinRgbState(barber, Player.m_localPlayer, __state.Skin);
                     }
@@ -1897,26 +1896,28 @@ namespace PlayerColors
 
             _lastCreationLayoutRootId = panelId;
 
-            panel.anchoredPosition += new Vector2(0, 165);
+            panel.anchoredPosition += new Vector2(0, CharacterCreationLayout.RootOffsetY);
 
             RectTransform background = panel.Find("bkg") as RectTransform;
             if (background != null)
             {
                 // Total background shift with tattoos: -142 - 220 * 0.5 = -252. Without tattoos:
                 // -142 - 85 = -227.
-                background.anchoredPosition += new Vector2(0, -142);
-                background.localScale = new Vector3(background.localScale.x, background.localScale.y * 1.4f, background.localScale.z);
+                background.anchoredPosition += new Vector2(0, CharacterCreationLayout.BackgroundMoveY);
+                background.localScale = new Vector3(background.localScale.x, background.localScale.y * CharacterCreationLayout.BackgroundScaleMultiplierY, background.localScale.z);
 
                 // Read only on the first pass for this panel. Toggling tattoos later does not
                 // resize the background.
-                float backgroundExtraHeight = TattoosEnabled ? 220f : 170f;
+                float backgroundExtraHeight = TattoosEnabled
+                    ? CharacterCreationLayout.BackgroundExtraHeightWithTattoo
+                    : CharacterCreationLayout.BackgroundExtraHeightWithoutTattoo;
                 background.sizeDelta += new Vector2(0, backgroundExtraHeight);
                 background.anchoredPosition += new Vector2(0, -backgroundExtraHeight * 0.5f);
             }
 
-            RectTransform buttons = startupPanel.GetComponent<RectTransform>();
-            if (buttons != null)
-                buttons.anchoredPosition += new Vector2(0, 115);
+            RectTransform startupPanelRect = startupPanel.GetComponent<RectTransform>();
+            if (startupPanelRect != null)
+                startupPanelRect.anchoredPosition += new Vector2(0, CharacterCreationLayout.PanelOffsetY);
 
             Transform skinPanel = panel.Find("SkinPanel");
             if (skinPanel != null)
@@ -1940,42 +1941,42 @@ namespace PlayerColors
             if (startup == null || startup.m_newCharacterPanel == null) return;
 
             GameObject newCharPanel = startup.m_newCharacterPanel;
-            Transform sexPanel = newCharPanel.transform.Find("CusomizationPanel");
-            if (sexPanel == null) return;
+            Transform customizationPanel = newCharPanel.transform.Find("CusomizationPanel");
+            if (customizationPanel == null) return;
 
-            GameObject panelObject = sexPanel.gameObject;
+            GameObject panelObject = customizationPanel.gameObject;
             PlayerCustomizaton customization = newCharPanel.GetComponent<PlayerCustomizaton>();
             if (customization == null) return;
 
             Transform skinPanelTransform = panelObject.transform.Find("SkinPanel/tone");
-            GameObject skinPanel = skinPanelTransform != null
+            GameObject toneLabelTemplate = skinPanelTransform != null
                 ? skinPanelTransform.gameObject
                 : null;
-            if (skinPanel == null || customization.m_hairTone == null) return;
+            if (toneLabelTemplate == null || customization.m_hairTone == null) return;
 
             // Sliders are recreated below, so cached references to the old ones are cleared first.
             ResetCustomizationUiCache();
             // The slider template is a hidden clone of the vanilla hair tone slider. It is reused
             // when it already exists, so rebuilds do not clone it again.
-            Transform optionTemplate = sexPanel.Find("PELVITIX_SliderTemplate");
-            GameObject hairLabel = optionTemplate != null
+            Transform optionTemplate = customizationPanel.Find("PELVITIX_SliderTemplate");
+            GameObject sliderTemplate = optionTemplate != null
                 ? optionTemplate.gameObject
                 : CreateObjectFrom(customization.m_hairTone.gameObject, panelObject.transform, "PELVITIX_SliderTemplate");
-            if (hairLabel == null) return;
+            if (sliderTemplate == null) return;
 
-            CreateCharacterColorSection(panelObject, skinPanel, "SkinColorGroup", "SKIN COLOR",
-                new[] { "RedSkin", "GreenSkin", "BlueSkin" }, hairLabel,
+            CreateCharacterColorSection(panelObject, toneLabelTemplate, "SkinColorGroup", "SKIN COLOR",
+                new[] { "RedSkin", "GreenSkin", "BlueSkin" }, sliderTemplate,
                 new[] { "$tag_red_slider", "$tag_green_slider", "$tag_blue_slider" }, "$pelvitix_skin_color");
 
-            CreateCharacterColorSection(panelObject, skinPanel, "HairColorGroup", "HAIR COLOR",
-                new[] { "Red", "Green", "Blue" }, hairLabel,
+            CreateCharacterColorSection(panelObject, toneLabelTemplate, "HairColorGroup", "HAIR COLOR",
+                new[] { "Red", "Green", "Blue" }, sliderTemplate,
                 new[] { "$tag_red_slider", "$tag_green_slider", "$tag_blue_slider" }, "$tag_haircolor");
 
-            CreateCharacterColorSection(panelObject, skinPanel, "EyeColorGroup", "EYE COLOR",
-                new[] { "RedEye", "GreenEye", "BlueEye" }, hairLabel,
+            CreateCharacterColorSection(panelObject, toneLabelTemplate, "EyeColorGroup", "EYE COLOR",
+                new[] { "RedEye", "GreenEye", "BlueEye" }, sliderTemplate,
                 new[] { "$tag_redeye_slider", "$tag_greeneye_slider", "$tag_blueeye_slider" }, "$tag_eyecolor");
 
-            CreateCharacterHeightGroup(panelObject, skinPanel, hairLabel);
+            CreateCharacterHeightGroup(panelObject, toneLabelTemplate, sliderTemplate);
             CreateRandomizeButton(panelObject.transform, Vector2.zero, customization);
             CreateResetButton(panelObject.transform, Vector2.zero, customization);
 
@@ -1986,7 +1987,7 @@ namespace PlayerColors
                 customization.m_skinHue.gameObject.SetActive(false);
             if (customization.m_hairTone != null)
                 customization.m_hairTone.gameObject.SetActive(false);
-            hairLabel.SetActive(false);
+            sliderTemplate.SetActive(false);
 
             uiPanel = panelObject;
             EnsureCustomizationEventBindings(customization);
@@ -2014,7 +2015,7 @@ namespace PlayerColors
             groupRect.anchorMin = new Vector2(0.5f, 0.5f);
             groupRect.anchorMax = new Vector2(0.5f, 0.5f);
             groupRect.pivot = new Vector2(0.5f, 0.5f);
-            groupRect.sizeDelta = new Vector2(190f, CharacterCreationLayout.ColorGroupHeight);
+            groupRect.sizeDelta = new Vector2(CharacterCreationLayout.ColorGroupWidth, CharacterCreationLayout.ColorGroupHeight);
 
             GameObject title = CreateObjectFrom(toneRef, group.transform, sectionTitle + "_Title");
             RectTransform titleRect = title != null ? title.GetComponent<RectTransform>() : null;
@@ -2066,7 +2067,7 @@ namespace PlayerColors
             groupRect.anchorMin = new Vector2(0.5f, 0.5f);
             groupRect.anchorMax = new Vector2(0.5f, 0.5f);
             groupRect.pivot = new Vector2(0.5f, 0.5f);
-            groupRect.sizeDelta = new Vector2(190f, CharacterCreationLayout.HeightGroupHeight);
+            groupRect.sizeDelta = new Vector2(CharacterCreationLayout.HeightGroupWidth, CharacterCreationLayout.HeightGroupHeight);
 
             CreateLabel(group, labelTemplate, "Height", 0f, "$tag_heightslider", 0f);
             Transform title = group.transform.Find("Height_Label");
@@ -2243,7 +2244,13 @@ namespace PlayerColors
         private static void LayoutSharedCustomizationStack(Transform root, RectTransform target, float top, bool barber)
         {
             string[] names = barber ? BarberFeatureNames : CharacterFeatureNames;
-            float[] gaps = new[] { 5f, 8f, 5f, 10f, -15f, 10f, 15f, 0f, 15f };
+            float[] gaps = new[] {
+                CharacterCreationLayout.RaceToBodyGap, CharacterCreationLayout.BodyToHeightGap,
+                CharacterCreationLayout.HeightToSkinGap, CharacterCreationLayout.SkinToHairGap,
+                CharacterCreationLayout.HairToBeardGap, CharacterCreationLayout.BeardToHairColorGap,
+                CharacterCreationLayout.HairColorToTattooGap, CharacterCreationLayout.TattooToEyeColorGap,
+                CharacterCreationLayout.EyeColorToActionButtonsGap
+            };
             // A missing feature returns top unchanged, so neither its height nor its gap is used.
             for (int i = 0; i < names.Length; i++)
             {
@@ -2364,7 +2371,7 @@ namespace PlayerColors
 
                     // Transforms recorded by MarkBuilt. For disabled race or tattoo features the
                     // main panel transform is recorded in place of a lookup.
-                    Transform[] nativeReads = new[] {
+                    Transform[] requiredTransforms = new[] {
                         sliderR != null ? sliderR.transform : null, sliderG != null ? sliderG.transform : null,
                         sliderB != null ? sliderB.transform : null, sliderSR != null ? sliderSR.transform : null,
                         sliderSG != null ? sliderSG.transform : null, sliderSB != null ? sliderSB.transform : null,
@@ -2377,7 +2384,7 @@ namespace PlayerColors
                         TattoosEnabled ? FindDescendantTransform(mainPanel.transform, "BrivovelTattooPanelBarber") : mainPanel.transform,
                         FindDescendantTransform(mainPanel.transform, "PELVITIX_BarberViewport")
                     };
-                    runtime.MarkBuilt(nativeReads);
+                    runtime.MarkBuilt(requiredTransforms);
                     // Reset after a successful build, so a later failure is logged again.
                     _barberBuildWarningLogged = false;
                     if (DebugDiagnosticsEnabled)
@@ -2794,8 +2801,8 @@ namespace PlayerColors
                 for (int i = 0; i < destroyedKeys.Count; i++)
                     textMeshProUGUIs.Remove(destroyedKeys[i]);
             }
-            if (editButton != null)
-                editButton.text = Localization.instance.Localize("$tag_edit_character_button");
+            if (editButtonText != null)
+                editButtonText.text = Localization.instance.Localize("$tag_edit_character_button");
 
             if (editTitle != null)
                 editTitle.text = Localization.instance.Localize("$tag_edit_character_panel");
@@ -2803,18 +2810,18 @@ namespace PlayerColors
 
         public static Dictionary<string, TextMeshProUGUI> textMeshProUGUIs = new Dictionary<string, TextMeshProUGUI>();
 
-        public static GameObject CreateSlider(GameObject parent, GameObject source, string name, float height)
+        public static GameObject CreateSlider(GameObject parent, GameObject source, string name, float y)
         {
             if (parent == null || source == null) return null;
 
-            // The clone is placed at y = height and centered on x = 0.
+            // The clone is placed at the given y and centered on x = 0.
             GameObject item = CreateObjectFrom(source, parent.transform, name + "_Slider");
             RectTransform sliderRect = item.GetComponent<RectTransform>();
             Slider slider = RebuildSlider(item);
 
             item.SetActive(true);
             if (sliderRect != null)
-                sliderRect.anchoredPosition = new Vector2(0, height);
+                sliderRect.anchoredPosition = new Vector2(0, y);
             return slider != null ? item : null;
         }
 
@@ -2823,14 +2830,14 @@ namespace PlayerColors
         /// </summary>
         private static Slider RebuildSlider(GameObject sliderObject)
         {
-            Slider sourceSlider = sliderObject != null ? sliderObject.GetComponent<Slider>() : null;
-            if (sourceSlider == null)
+            Slider slider = sliderObject != null ? sliderObject.GetComponent<Slider>() : null;
+            if (slider == null)
                 return null;
 
             // The cloned slider can carry arbitrary Inspector callbacks. Keep its visuals,
             // state and bounds, then attach only this plugin's named handlers.
-            sourceSlider.onValueChanged = new Slider.SliderEvent();
-            return sourceSlider;
+            slider.onValueChanged = new Slider.SliderEvent();
+            return slider;
         }
 
         /// <summary>
@@ -3603,20 +3610,20 @@ namespace PlayerColors
             if (startup == null || startup.m_newCharacterPanel == null)
                 return false;
 
-            Transform sexPanel = startup.m_newCharacterPanel.transform.Find("CusomizationPanel");
-            if (sexPanel == null)
+            Transform customizationPanel = startup.m_newCharacterPanel.transform.Find("CusomizationPanel");
+            if (customizationPanel == null)
                 return false;
 
-            if (uiPanel == null || uiPanel.transform != sexPanel)
+            if (uiPanel == null || uiPanel.transform != customizationPanel)
                 return true;
 
             // Rebuild only when a retained slider group or action button is missing.
-            return !HasSliderGroup(sexPanel, "SkinColorGroup", 3)
-                || !HasSliderGroup(sexPanel, "HairColorGroup", 3)
-                || !HasSliderGroup(sexPanel, "EyeColorGroup", 3)
-                || !HasSliderGroup(sexPanel, "HeightGroup", 1)
-                || FindDescendantTransform(sexPanel, "PELVITIX_RandomizeButton") == null
-                || FindDescendantTransform(sexPanel, "PELVITIX_ResetButton") == null;
+            return !HasSliderGroup(customizationPanel, "SkinColorGroup", 3)
+                || !HasSliderGroup(customizationPanel, "HairColorGroup", 3)
+                || !HasSliderGroup(customizationPanel, "EyeColorGroup", 3)
+                || !HasSliderGroup(customizationPanel, "HeightGroup", 1)
+                || FindDescendantTransform(customizationPanel, "PELVITIX_RandomizeButton") == null
+                || FindDescendantTransform(customizationPanel, "PELVITIX_ResetButton") == null;
         }
 
         /// <summary>
@@ -3722,9 +3729,9 @@ namespace PlayerColors
                 return;
 
             Transform choiceParent = panel.parent;
-            int labelIndex = panel.GetSiblingIndex() + 1;
-            int buttonIndex = selected.transform.GetSiblingIndex();
-            for (int i = buttonIndex; i >= labelIndex; i--)
+            int firstIndex = panel.GetSiblingIndex() + 1;
+            int selectedIndex = selected.transform.GetSiblingIndex();
+            for (int i = selectedIndex; i >= firstIndex; i--)
             {
                 Transform child = choiceParent.GetChild(i);
                 if (child == selected.transform ||
@@ -3919,19 +3926,19 @@ namespace PlayerColors
 
             // Size and place the panel from the bounds of the canvas that hosts it.
             Canvas activeCanvas = panel.GetComponentInParent<Canvas>();
-            RectTransform postedParent = activeCanvas != null ? activeCanvas.transform as RectTransform : null;
+            RectTransform canvasRect = activeCanvas != null ? activeCanvas.transform as RectTransform : null;
             float availableHeight = 1000f;
             Vector2 panelPosition = new Vector2(166f, 0f);
-            if (postedParent != null && panel.parent != null)
+            if (canvasRect != null && panel.parent != null)
             {
                 Vector3 parentBottom = panel.parent.InverseTransformPoint(
-                    postedParent.TransformPoint(new Vector3(0f, postedParent.rect.yMin, 0f)));
+                    canvasRect.TransformPoint(new Vector3(0f, canvasRect.rect.yMin, 0f)));
                 Vector3 parentTop = panel.parent.InverseTransformPoint(
-                    postedParent.TransformPoint(new Vector3(0f, postedParent.rect.yMax, 0f)));
+                    canvasRect.TransformPoint(new Vector3(0f, canvasRect.rect.yMax, 0f)));
                 availableHeight = Mathf.Abs(parentTop.y - parentBottom.y);
 
                 Vector3 parentLeft = panel.parent.InverseTransformPoint(
-                    postedParent.TransformPoint(new Vector3(postedParent.rect.xMin, 0f, 0f)));
+                    canvasRect.TransformPoint(new Vector3(canvasRect.rect.xMin, 0f, 0f)));
                 RectTransform parentRect = panel.parent as RectTransform;
                 Vector2 parentPivot = parentRect != null ? parentRect.rect.center : Vector2.zero;
                 panelPosition = new Vector2(parentLeft.x + 16f + 150f - parentPivot.x,
@@ -4070,25 +4077,25 @@ namespace PlayerColors
 
         private static void AdjustVisibilityAndOffset(Transform parent, string name, Vector2 offset)
         {
-            Transform hueSlider = parent.Find(name);
+            Transform child = parent.Find(name);
 
-            if (hueSlider != null)
+            if (child != null)
             {
-                RectTransform rectTransform = hueSlider.GetComponent<RectTransform>();
+                RectTransform rectTransform = child.GetComponent<RectTransform>();
                 rectTransform.anchoredPosition += offset;
-                hueSlider.gameObject.SetActive(true);
+                child.gameObject.SetActive(true);
             }
         }
 
         private static void AdjustVisibilityAndOffsetAndAssignSlider(Transform parent, string name, Vector2 offset)
         {
-            Transform hueSlider = parent.Find(name);
+            Transform child = parent.Find(name);
 
-            if (hueSlider != null)
+            if (child != null)
             {
-                RectTransform rectTransform = hueSlider.GetComponent<RectTransform>();
+                RectTransform rectTransform = child.GetComponent<RectTransform>();
                 rectTransform.anchoredPosition += offset;
-                hueSlider.gameObject.SetActive(true);
+                child.gameObject.SetActive(true);
 
                 if (name == "Skin slider")
                 {
@@ -4148,7 +4155,7 @@ namespace PlayerColors
         /// Clones a text template as "&lt;name&gt;_Label". With no translation key, the name itself
         /// is the key and the text. Font size is a quarter of the template's.
         /// </summary>
-        public static void CreateLabel(GameObject parent, GameObject source, string name, float height, string translation = "", float offset = 0f)
+        public static void CreateLabel(GameObject parent, GameObject source, string name, float y, string translation = "", float offset = 0f)
         {
             GameObject targetObject = CreateObjectFrom(source, parent.transform, name + "_Label");
             RectTransform rectTransform = targetObject.GetComponent<RectTransform>();
@@ -4174,7 +4181,7 @@ namespace PlayerColors
             text.fontSize *= 0.25f;
 
             targetObject.SetActive(true);
-            rectTransform.anchoredPosition = new Vector2(source.GetComponent<RectTransform>().anchoredPosition.x + offset, height);
+            rectTransform.anchoredPosition = new Vector2(source.GetComponent<RectTransform>().anchoredPosition.x + offset, y);
         }
 
         /// <summary>
@@ -4193,7 +4200,7 @@ namespace PlayerColors
         /// <summary>
         /// Skin is stored only when VisEquipment exists. Hair is always stored.
         /// </summary>
-        private static void CaptureSkinBeforeVanillaUi(PlayerCustomizaton customization)
+        private static void CaptureColorsBeforeVanillaUi(PlayerCustomizaton customization)
         {
             Player player = GetCustomizationPlayer(customization);
             if (customization == null || player == null)
@@ -4211,7 +4218,7 @@ namespace PlayerColors
         /// differ. When structural appearance is left to the external plugin, the current colors
         /// are kept instead of the captured ones.
         /// </summary>
-        private static void RestoreCapturedSkinAfterVanillaUi(PlayerCustomizaton customization)
+        private static void RestoreCapturedColorsAfterVanillaUi(PlayerCustomizaton customization)
         {
             if (customization == null)
                 return;
