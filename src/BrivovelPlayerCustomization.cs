@@ -234,7 +234,7 @@ namespace PlayerColors
                 SaveBodyTypeToPlayerData();
                 if (Launch.CustomRacesEnabled) SaveRaceToPlayerData();
                 SaveHeightToCustomData();
-                SaveToCustomData();
+                SaveEyeColorToCustomData();
                 SaveTattooToPlayerData();
             }
 
@@ -499,7 +499,7 @@ namespace PlayerColors
                 : "Human";
             string serverTattooId = GetTattooFromPlayerCustomData(_player);
             float serverHeight = GetHeightFromPlayerCustomData(_player);
-            Vector3 serverEyeColor = GetFromPlayerCustomData(_player);
+            Vector3 serverEyeColor = GetEyeColorFromPlayerCustomData(_player);
 
             // ValheimEnforcer is the trusted character-data authority. Converge PELVITIX
             // state to its validated payload.
@@ -1192,7 +1192,7 @@ namespace PlayerColors
         {
             eyeColor = color;
             eyeColorVector = Utils.ColorToVec3(color);
-            if (save) SaveToCustomData();
+            if (save) SaveEyeColorToCustomData();
             if (!CompatibilityManager.YieldStructuralAppearance)
             {
                 ApplyColorToInstancedEyes(color);
@@ -1484,7 +1484,7 @@ namespace PlayerColors
         /// <summary>
         /// Saves only the eye color, as three separate invariant-culture strings.
         /// </summary>
-        public void SaveToCustomData()
+        public void SaveEyeColorToCustomData()
         {
             if (!IsLocalAuthority()) return;
 
@@ -1513,7 +1513,7 @@ namespace PlayerColors
         /// Eye color is stored as three keys. A missing or unparsable component reads as 1, so an
         /// unset color is white.
         /// </summary>
-        public Vector3 GetFromPlayerCustomData(Player player = null)
+        public Vector3 GetEyeColorFromPlayerCustomData(Player player = null)
         {
             Player target = player != null ? player : _player;
             if (target == null || target.m_customData == null) return Vector3.one;
@@ -3735,10 +3735,10 @@ namespace PlayerColors
         private Vector3 GetEyeColorFromPlayerData()
         {
             if (_player == null) return Vector3.one;
-            if (IsLocalAuthority()) return GetFromPlayerCustomData(_player);
+            if (IsLocalAuthority()) return GetEyeColorFromPlayerCustomData(_player);
             string remote = GetZdoString(EyeZdoKey);
             Vector3 parsed;
-            return TryParseVector3(remote, out parsed) ? parsed : GetFromPlayerCustomData(_player);
+            return TryParseVector3(remote, out parsed) ? parsed : GetEyeColorFromPlayerCustomData(_player);
         }
 
         /// <summary>

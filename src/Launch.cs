@@ -748,7 +748,7 @@ namespace PlayerColors
                     if (previewPlayer == null)
                         return;
 
-                    Vector3 eyes = brivovel.GetFromPlayerCustomData(previewPlayer);
+                    Vector3 eyes = brivovel.GetEyeColorFromPlayerCustomData(previewPlayer);
                     float height = brivovel.GetHeightFromPlayerCustomData(previewPlayer);
                     string race = brivovel.GetRaceFromPlayerCustomData(previewPlayer);
                     PelvitixBodyType bodyType = brivovel.GetBodyTypeFromPlayerCustomData(previewPlayer);
@@ -890,7 +890,7 @@ namespace PlayerColors
 
                     // These run before SavePlayerData, which takes the player's state into the
                     // profile. Save then writes the profile.
-                    brivovel.SaveToCustomData();
+                    brivovel.SaveEyeColorToCustomData();
                     brivovel.SaveHeightToCustomData();
                     brivovel.SaveBodyTypeToPlayerData();
                     brivovel.SaveTattooToPlayerData();
@@ -3678,7 +3678,7 @@ namespace PlayerColors
             var brivovel = FejdStartup.instance.GetPreviewPlayer()?.GetComponent<BrivovelPlayerCustomization>();
             if (brivovel != null)
             {
-                Vector3 pcol = brivovel.GetFromPlayerCustomData(FejdStartup.instance.GetPreviewPlayer());
+                Vector3 pcol = brivovel.GetEyeColorFromPlayerCustomData(FejdStartup.instance.GetPreviewPlayer());
                 float height = brivovel.GetHeightFromPlayerCustomData(FejdStartup.instance.GetPreviewPlayer());
                 brivovel.SetEyeColor(new Color(pcol.x, pcol.y, pcol.z, 1f));
                 brivovel.SetHeight(height);
